@@ -1,0 +1,117 @@
+using DrateZa;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
+
+namespace DrateZa
+{
+    /// <summary>
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        MainWindowViewModel viewModel;
+        bool menuExitClicked = false;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            // The view model is created by the DataContext set in XAML, so it exists once
+            // InitializeComponent has run.
+            viewModel = (MainWindowViewModel)DataContext;
+            rbSidebarDashboard.IsChecked = true;
+
+            // The update icon and text are shown only when an update is available and are
+            // collapsed otherwise.
+            if (viewModel.IsUpdateAvailable)
+            {
+                piUpdateAvailableIcon.Foreground = System.Windows.Media.Brushes.Orange;
+                piUpdateAvailableIcon.ToolTip = "There is an update available for your version. Visit https://www.product-updates.example to download the update.";
+                txtUpdatesAvailable.Foreground = System.Windows.Media.Brushes.Orange;
+                txtUpdatesAvailable.ToolTip = "There is an update available for your version. Visit https://www.product-updates.example to download the update.";
+            }
+            else
+            {
+                piUpdateAvailableIcon.Visibility = System.Windows.Visibility.Collapsed;
+                txtUpdatesAvailable.Visibility = System.Windows.Visibility.Collapsed;
+            }
+        }
+
+        /// <summary>
+        /// Close raises Window_Closing; the flag makes that second check pass without asking again,
+        /// then it is cleared so later closes ask once more.
+        /// </summary>
+        private void MenuItem_Click_Exit(object sender, RoutedEventArgs e)
+        {
+            if (doYouWantToQuit())
+            {
+                this.menuExitClicked = true;
+                this.Close();
+            }
+            this.menuExitClicked = false;
+        }
+
+        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+           // Cancelling here keeps the window open for any close path, including the title bar
+           // button.
+           if(!doYouWantToQuit())
+            {
+                e.Cancel = true;
+            }
+        }
+
+        private bool doYouWantToQuit()
+        {
+            // Skips the prompt when the Exit menu has already confirmed.
+            if(this.menuExitClicked)
+            {
+                return true;
+            }
+
+            System.Windows.Forms.DialogResult result = System.Windows.Forms.MessageBox.Show(
+                "Are you sure you want to quit? All unsaved work will be lost.",
+                "Are you sure you want to quit?",
+                System.Windows.Forms.MessageBoxButtons.YesNo,
+                System.Windows.Forms.MessageBoxIcon.Question);
+
+            if (result == System.Windows.Forms.DialogResult.Yes)
+            {
+                return true;
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Clears the selection mark on every vulnerability, then marks only the items now selected
+        /// in the list, so IsSelected mirrors the ListView.
+        /// </summary>
+        private void SelectedVulnerabilities_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            foreach (var item in viewModel.SelectedHostsVulnerabilities)
+            {
+                item.IsSelected = false;
+            }
+
+            // The handler assumes sender is a ListView of Vulnerability items; any other sender
+            // gives a null reference.
+            var vulnerabilityList = sender as ListView;
+
+            if (vulnerabilityList.SelectedItem != null)
+            {
+                foreach (var item in vulnerabilityList.SelectedItems)
+                {
+                    Vulnerability v = item as Vulnerability;
+                    v.IsSelected = true;
+                }
+            }
+        }
+
+        private void TxtUpdatesAvailable_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+        }
+    }
+}
