@@ -4,6 +4,7 @@ using System.Linq;
 using System.Collections.ObjectModel;
 using System.Net;
 using DrateZa.Helpers;
+using DrateZa.Pages;
 using System.Windows.Input;
 
 namespace DrateZa

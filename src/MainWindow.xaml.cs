@@ -1,4 +1,6 @@
 using DrateZa;
+using DrateZa.Pages;
+using DrateZa.Windows;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -108,6 +110,47 @@ namespace DrateZa
                     v.IsSelected = true;
                 }
             }
+        }
+
+        /// <summary>
+        /// Shows the chosen sidebar entry's page in the frame, with its view model from the main
+        /// view model. Dashboard has no page of its own and shows the import page, where work
+        /// starts.
+        /// </summary>
+        private void Sidebar_Checked(object sender, RoutedEventArgs e)
+        {
+            Page page;
+            if (sender == rbSidebarVulnerabilities)
+            {
+                page = new VulnerabilitiesAllPage { DataContext = viewModel.VulnerabilityPageViewModel };
+            }
+            else if (sender == rbSidebarFilter)
+            {
+                page = new FilterPage { DataContext = viewModel.FilterPageViewModel };
+            }
+            else if (sender == rbSidebarReport)
+            {
+                page = new ReportWordPage { DataContext = viewModel.ReportWordPageViewModel };
+            }
+            else if (sender == rbSidebarSaveWorkspace)
+            {
+                page = new SaveWorkspacePage { DataContext = viewModel.SaveWorkspacePageViewModel };
+            }
+            else if (sender == rbSidebarLoadWorkspace)
+            {
+                page = new LoadWorkspacePage { DataContext = viewModel.LoadWorkspacePageViewModel };
+            }
+            else
+            {
+                page = new ImportFromToolPage { DataContext = viewModel.ImportFromToolPageViewModel };
+            }
+            frmContent.Navigate(page);
+        }
+
+        private void MenuItem_Click_LoadDemo(object sender, RoutedEventArgs e)
+        {
+            LoadDemoWindow loadDemoWindow = new LoadDemoWindow { Owner = this, DataContext = new LoadDemoViewModel { Hosts = viewModel.Workspace.Hosts } };
+            loadDemoWindow.ShowDialog();
         }
 
         private void TxtUpdatesAvailable_PreviewMouseDown(object sender, MouseButtonEventArgs e)

@@ -116,6 +116,8 @@ namespace DrateZa.Cons
                         break;
 
                 }
+                // A parser that could not read the file returns null; its message is printed below.
+                hostsInFile = hostsInFile ?? new ObservableCollection<Host>();
                 // errors is reassigned for each file by the parser out parameter or the default
                 // case, so it only reflects the current file.
                 if (errors == string.Empty)

@@ -113,7 +113,7 @@ namespace DrateZa.Output
                 tag.Value = host.Host_scan_started;
                 hostPropXml.Add(tag);
                 tag = new XElement("tag");
-                attribute = new XAttribute("name", "type");
+                attribute = new XAttribute("name", "system-type");
                 tag.Add(attribute);
                 tag.Value = host.System_type;
                 hostPropXml.Add(tag);
@@ -244,9 +244,9 @@ namespace DrateZa.Output
                 report.Add(getXElement("compliance-audit-file", vuln.Compliance_audit_file));
                 report.Add(getXElement("compliance-policy-value", vuln.Compliance_policy_value));
                 report.Add(getXElement("compliance-check-name", vuln.Compliance_check_name));
-                report.Add(getXElement("compliance-solution", vuln.Compliance_check_name));
-                report.Add(getXElement("compliance-reference", vuln.Compliance_check_name));
-                report.Add(getXElement("compliance-see-also", vuln.Compliance_check_name));
+                report.Add(getXElement("compliance-solution", vuln.Compliance_solution));
+                report.Add(getXElement("compliance-reference", vuln.Compliance_reference));
+                report.Add(getXElement("compliance-see-also", vuln.Compliance_see_also));
             }
 
             return report;

@@ -87,9 +87,9 @@ namespace DrateZa.Output
                     Log.log.Error(ex.Message);
                 }
 
-                // GenerateDocument logs and swallows its own errors, so true here does not by
-                // itself show that the output file was written.
-                return true;
+                // GenerateDocument logs and swallows its own errors, so the written file tells
+                // whether the report was made.
+                return File.Exists(filePathOutputFile);
             }
             catch (Exception e)
             {
@@ -1048,9 +1048,10 @@ namespace DrateZa.Output
                                             chartData);
                                     }
 
-                                    // Only the drawing is returned, so the surrounding content
-                                    // control and any other Content children are dropped.
-                                    return content.Descendants(w + "drawing").FirstOrDefault();
+                                    // Only the run holding the drawing is returned, so the
+                                    // surrounding content control and any other Content children
+                                    // are dropped.
+                                    return content.Descendants(w + "drawing").FirstOrDefault()?.Parent;
                                 }
                                 catch (Exception re)
                                 {
@@ -1129,7 +1130,7 @@ namespace DrateZa.Output
                                                 chartData);
                                         }
 
-                                        return content.Descendants(w + "drawing").FirstOrDefault();
+                                        return content.Descendants(w + "drawing").FirstOrDefault()?.Parent;
 
                                     }
                                 }

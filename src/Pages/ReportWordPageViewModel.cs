@@ -539,6 +539,11 @@ namespace DrateZa.Pages
             get { return new RelayCommand(closeViewModelCommandExecute); }
         }
 
+        public ICommand AddPluginCommand
+        {
+            get { return new RelayCommand(addPluginCommandExecute); }
+        }
+
         public String TxtFileWithSpecificedHosts
         {
             get { return _txtFileWithSpecificedHosts; }
@@ -562,6 +567,23 @@ namespace DrateZa.Pages
             catch (Exception ex)
             {
                 Log.log.Error(ex.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Opens the add-plugin window over the report page; a saved plugin joins the not active
+        /// pre-hook list.
+        /// </summary>
+        private void addPluginCommandExecute()
+        {
+            DrateZa.Windows.AddPluginWindow addPluginWindow = new DrateZa.Windows.AddPluginWindow
+            {
+                Owner = System.Windows.Application.Current.MainWindow,
+                DataContext = new DrateZa.Windows.AddPluginViewModel { Hosts = Hosts }
+            };
+            if (addPluginWindow.ShowDialog() == true)
+            {
+                loadCreateWordReportPreHooks();
             }
         }
 
@@ -1101,7 +1123,7 @@ namespace DrateZa.Pages
             {
                 // The file is opened with whatever program the shell associates with its
                 // extension.
-                System.Diagnostics.Process.Start(TargetFilePath);
+                System.Diagnostics.Process.Start(new ProcessStartInfo(TargetFilePath) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -1194,16 +1216,16 @@ namespace DrateZa.Pages
             TimeToCreateReport = string.Empty;
         }
 
-        private void runPreHookPlugins()
+        private void runHookPlugins(ObservableCollection<PluginFile> activeHooks)
         {
             PluginHandler p = new PluginHandler();
             // Plugins run in the order of the active list, which the move up and move down
             // commands control.
-            foreach (PluginFile plugin in CreateWordReportActivePreHooks)
+            foreach (PluginFile plugin in activeHooks)
             {
                 try
                 {
-                    Log.log.Info("Compling and running pre-hook plugin " + plugin.Name);
+                    Log.log.Info("Compling and running hook plugin " + plugin.Name);
                     String error = String.Empty;
                     if (plugin.ReturnType == DrateZa.Helpers.ReturnType.ObservableCollection)
                     {
@@ -1250,7 +1272,7 @@ namespace DrateZa.Pages
                 String databaseFile = ":memory:";
 
                 // Run the pre-hook plugins if any
-                runPreHookPlugins();
+                runHookPlugins(CreateWordReportActivePreHooks);
 
                 #region Remove vulnerabilities that are not visible
 
@@ -1424,6 +1446,9 @@ namespace DrateZa.Pages
                 // The database is disposed only on the success paths. An early return false skips
                 // this call.
                 m_dbConnection.DisposeDatabase();
+
+                // Run the post-hook plugins, now that the report is written
+                runHookPlugins(CreateWordReportActivePostHooks);
 
                 #endregion
 

@@ -128,5 +128,14 @@ namespace Plugins
         {
             return true;
         }
+
+        /// <summary>
+        /// Writes the plugin's code into the not active pre-hook folder as its ID's .cs file.
+        /// </summary>
+        public void SavePlugin()
+        {
+            System.IO.Directory.CreateDirectory(PluginHandler.CreateWordReportNotActivePreHooksFolder);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(PluginHandler.CreateWordReportNotActivePreHooksFolder, this.SelectedPlugin.Id + ".cs"), this.SelectedPlugin.Code);
+        }
     }
 }

@@ -35,6 +35,7 @@ namespace DrateZa.Windows
             AddPluginViewModel vm = (AddPluginViewModel)this.DataContext;
             // Only Save trims the text; Run uses it untrimmed.
             vm.SelectedPlugin.Code = this.avalonTextEditor.Document.Text.Trim();
+            vm.SavePlugin();
             this.DialogResult = true;
             this.Close();
         }
@@ -60,8 +61,10 @@ namespace DrateZa.Windows
         private void myAddPluginWindow_Loaded(object sender, RoutedEventArgs e)
         {
             AddPluginViewModel vm = (AddPluginViewModel)this.DataContext;
+            this.avalonTextEditor.Text = vm.SelectedPlugin.Code;
             // Items hold boxed ReturnType values, so IndexOf matches by value. Setting
-            // SelectedIndex here raises SelectionChanged, which copies the editor text into Code.
+            // SelectedIndex here raises SelectionChanged, which copies the editor text, the plugin's code put there above, into
+            // Code.
             int selectedIndex = this.cmbReturnType.Items.IndexOf(vm.SelectedPlugin.ReturnType);
             this.cmbReturnType.SelectedIndex = selectedIndex;
         }
