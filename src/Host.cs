@@ -21,16 +21,9 @@ namespace DrateZa
         public bool Is_filtered { get; set; }
         public ObservableCollection<Vulnerability> Vulnerabilities { get; set; } = new ObservableCollection<Vulnerability>();
 
-        /// <summary>
-        /// A finding already held is not added twice, so findings hidden by two filters in one run
-        /// come back once.
-        /// </summary>
         public void AddVulnerability(Vulnerability vulnerability)
         {
-            if (!Vulnerabilities.Contains(vulnerability))
-            {
-                Vulnerabilities.Add(vulnerability);
-            }
+            Vulnerabilities.Add(vulnerability);
         }
 
         public void AddMbsaVulnerability(Vulnerability vulnerability)

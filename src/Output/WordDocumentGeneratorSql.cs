@@ -188,7 +188,7 @@ namespace DrateZa.Output
                         {
                             // Replaces any existing shading. The cell must already have tcPr,
                             // otherwise this throws and ends the post processor.
-                            cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Fill = colorToHexConverter(informationalColor) };
+                            cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear, Fill = colorToHexConverter(informationalColor) };
                             // Font colour is written only when automatic font colour is off. It
                             // requires at least one run with run properties in the cell.
                             if (!DrateZa.Properties.Settings.Default.SeverityFontColorAutomatic)
@@ -199,7 +199,7 @@ namespace DrateZa.Output
                         }
                         else if (cell.InnerText.ToLower() == DrateZa.Properties.Settings.Default.SeverityColorLowName.ToLower())
                         {
-                            cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Fill = colorToHexConverter(lowColor) };
+                            cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear, Fill = colorToHexConverter(lowColor) };
                             if (!DrateZa.Properties.Settings.Default.SeverityFontColorAutomatic)
                             {
                                 // Only the first run properties are changed
@@ -208,7 +208,7 @@ namespace DrateZa.Output
                         }
                         else if (cell.InnerText.ToLower() == DrateZa.Properties.Settings.Default.SeverityColorMediumName.ToLower())
                         {
-                            cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Fill = colorToHexConverter(mediumColor) };
+                            cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear, Fill = colorToHexConverter(mediumColor) };
                             if (!DrateZa.Properties.Settings.Default.SeverityFontColorAutomatic)
                             {
                                 // Only the first run properties are changed
@@ -217,7 +217,7 @@ namespace DrateZa.Output
                         }
                         else if (cell.InnerText.ToLower() == DrateZa.Properties.Settings.Default.SeverityColorHighName.ToLower())
                         {
-                            cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Fill = colorToHexConverter(highColor) };
+                            cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear, Fill = colorToHexConverter(highColor) };
                             if (!DrateZa.Properties.Settings.Default.SeverityFontColorAutomatic)
                             {
                                 // Only the first run properties are changed
@@ -226,7 +226,7 @@ namespace DrateZa.Output
                         }
                         else if (cell.InnerText.ToLower() == DrateZa.Properties.Settings.Default.SeverityColorCriticalName.ToLower())
                         {
-                            cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Fill = colorToHexConverter(criticalColor) };
+                            cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear, Fill = colorToHexConverter(criticalColor) };
                             if (!DrateZa.Properties.Settings.Default.SeverityFontColorAutomatic)
                             {
                                 // Only the first run properties are changed
@@ -241,12 +241,12 @@ namespace DrateZa.Output
         }
 
         /// <summary>
-        /// The alpha channel is ignored. For example, R=255, G=128, B=0 gives "#FF8000". Font
-        /// colours strip the "#", because w:color takes bare hex.
+        /// The alpha channel is ignored. For example, R=255, G=128, B=0 gives "FF8000", the bare
+        /// hex that both w:shd fill and w:color take.
         /// </summary>
         private static string colorToHexConverter(System.Drawing.Color color)
         {
-            return "#" + color.R.ToString("X2") + color.G.ToString("X2") + color.B.ToString("X2");
+            return color.R.ToString("X2") + color.G.ToString("X2") + color.B.ToString("X2");
         }
 
         private static void GenerateDocument(WordprocessingDocument doc, string fileTemplateDocument, SqliteDatabaseHandler databaseHandler, List<HostVulnerabilityItem> hostVulnerabilityItems, string fileOutput, bool targetFormatWord2007, bool AddNewLineAfterTableRowsContentType)

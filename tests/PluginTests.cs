@@ -1,0 +1,93 @@
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using DrateZa;
+using DrateZa.Helpers;
+using DrateZa.Model;
+using DrateZa.Parsers;
+using DrateZa.Windows;
+using Xunit;
+
+namespace JalvaTor.Tests
+{
+    public class PluginTests
+    {
+        private static ObservableCollection<Host> hosts()
+        {
+            return new ObservableCollection<Host> { new Host { Host_name = "alpha" }, new Host { Host_name = "beta" } };
+        }
+
+        [Fact]
+        public void TheAddPluginTemplateRunsAndWhatItWritesAndReturnsIsShown()
+        {
+            AddPluginViewModel addPluginViewModel = new AddPluginViewModel { Hosts = hosts() };
+
+            addPluginViewModel.RunScriptCommand.Execute(null);
+
+            Assert.Equal(ReturnType.String, addPluginViewModel.SelectedPlugin.ReturnType);
+            Assert.Contains("My plugin is started", addPluginViewModel.StatusMessage);
+            Assert.Contains("My plugin is finished", addPluginViewModel.StatusMessage);
+            Assert.Contains("Hello World!", addPluginViewModel.StatusMessage);
+        }
+
+        [Fact]
+        public void AnObservableCollectionPluginGivesBackItsHosts()
+        {
+            PluginFile plugin = PluginParser.ReadPluginFromText(@"/*
+*Name: Keep beta
+*Return type:ObservableCollection
+*/
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using DrateZa;
+namespace Plugins
+{
+    public class Plugin
+    {
+        public ObservableCollection<Host> MainMethod(List<Host> hosts)
+        {
+            return new ObservableCollection<Host>(hosts.Where(h => h.Host_name == ""beta""));
+        }
+    }
+}", "", out string parseError);
+
+            ObservableCollection<Host> result = new PluginHandler().CompileAndRunCode(plugin, out string error, hosts());
+
+            Assert.Equal("", error);
+            Assert.Equal(new[] { "beta" }, result.Select(h => h.Host_name));
+        }
+
+        [Fact]
+        public void ACompileErrorIsGivenWithItsLineAndARunErrorWithItsMessage()
+        {
+            PluginFile broken = new PluginFile { ReturnType = ReturnType.Void, Code = "namespace Plugins\n{\n    public class Plugin\n    {\n        public void MainMethod(System.Collections.Generic.List<DrateZa.Host> hosts) { int x = }\n    }\n}" };
+            PluginFile throwing = new PluginFile { ReturnType = ReturnType.Void, Code = "namespace Plugins { public class Plugin { public void MainMethod(System.Collections.Generic.List<DrateZa.Host> hosts) { throw new System.InvalidOperationException(\"no hosts today\"); } } }" };
+
+            Assert.Null(new PluginHandler().CompileAndRunCode(broken, out string compileError, hosts()));
+            new PluginHandler().CompileAndRunCode(throwing, out string runError, hosts());
+
+            Assert.StartsWith("Line 5:", compileError);
+            Assert.Contains("no hosts today", runError);
+        }
+
+        [Fact]
+        public void TheHookListsHoldThePluginFilesOfTheirFolders()
+        {
+            string pluginPath = Path.Combine(PluginHandler.CreateWordReportActivePostHooksFolder, "TestPlugin4711.cs");
+            Directory.CreateDirectory(PluginHandler.CreateWordReportActivePostHooksFolder);
+            File.WriteAllText(pluginPath, "/*\n*Name: Post hook test\n*ID: 4711\n*Return type:Void\n*/");
+            try
+            {
+                PluginHandler pluginHandler = new PluginHandler();
+
+                Assert.Contains(pluginHandler.LoadCreateWordReportActivePostHooksPlugins(), p => p.Id == "4711" && p.Name == "Post hook test");
+                Assert.DoesNotContain(pluginHandler.LoadCreateWordReportNotActivePostHookPlugins(), p => p.Id == "4711");
+            }
+            finally
+            {
+                File.Delete(pluginPath);
+            }
+        }
+    }
+}
