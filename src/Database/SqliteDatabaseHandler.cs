@@ -216,7 +216,7 @@ namespace DrateZa.Database
 
         private static string sqlType(Type type)
         {
-            if (type == typeof(int))
+            if (type == typeof(int) || type == typeof(bool))
             {
                 return "INTEGER";
             }

@@ -15,7 +15,7 @@ namespace DrateZa.Windows
 
         public ObservableCollection<Host> Hosts { get; set; } = new ObservableCollection<Host>();
 
-        public string DemoFilePath { get; set; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "demo", "demo.nessus");
+        public string DemoFilePath { get; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "demo", "demo.nessus");
 
         public string Status
         {

@@ -49,7 +49,6 @@ namespace ICSharpCode.AvalonEdit.Highlighting
 {
     public interface IHighlightingDefinition
     {
-        string Name { get; }
     }
 
     public class HighlightingManager
@@ -58,17 +57,11 @@ namespace ICSharpCode.AvalonEdit.Highlighting
 
         public IHighlightingDefinition GetDefinition(string name)
         {
-            return new NamedDefinition(name);
+            return new Definition();
         }
 
-        private class NamedDefinition : IHighlightingDefinition
+        private class Definition : IHighlightingDefinition
         {
-            public NamedDefinition(string name)
-            {
-                Name = name;
-            }
-
-            public string Name { get; }
         }
     }
 }

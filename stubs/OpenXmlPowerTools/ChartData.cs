@@ -7,13 +7,13 @@ namespace OpenXmlPowerTools
 {
     public static class C
     {
-        public static readonly XNamespace c = "http://schemas.openxmlformats.org/drawingml/2006/chart";
+        private static readonly XNamespace c = "http://schemas.openxmlformats.org/drawingml/2006/chart";
         public static readonly XName chart = c + "chart";
     }
 
     public static class R
     {
-        public static readonly XNamespace r = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+        private static readonly XNamespace r = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
         public static readonly XName id = r + "id";
     }
 
