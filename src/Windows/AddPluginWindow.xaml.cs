@@ -63,8 +63,8 @@ namespace DrateZa.Windows
             AddPluginViewModel vm = (AddPluginViewModel)this.DataContext;
             this.avalonTextEditor.Text = vm.SelectedPlugin.Code;
             // Items hold boxed ReturnType values, so IndexOf matches by value. Setting
-            // SelectedIndex here raises SelectionChanged, which copies the editor text, the plugin's code put there above, into
-            // Code.
+            // SelectedIndex here raises SelectionChanged, which copies the editor text, the
+            // plugin's code put there above, into Code.
             int selectedIndex = this.cmbReturnType.Items.IndexOf(vm.SelectedPlugin.ReturnType);
             this.cmbReturnType.SelectedIndex = selectedIndex;
         }
