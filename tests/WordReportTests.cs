@@ -114,6 +114,33 @@ namespace JalvaTor.Tests
         }
 
         [Fact]
+        public void TheConsoleSaysSoWhenNoDocumentWasWritten()
+        {
+            string brokenTemplate = Path.Combine(TestFiles.Folder(), "NoSettings.docx");
+            File.Copy(template, brokenTemplate);
+            using (WordprocessingDocument document = WordprocessingDocument.Open(brokenTemplate, true))
+            {
+                document.MainDocumentPart.DeletePart(document.MainDocumentPart.DocumentSettingsPart);
+            }
+            var consoleHandler = TestFiles.ReadWithConsole(new List<Tuple<string, Tools>> { Tuple.Create(TestFiles.Nessus("10.4.0.1"), Tools.Nessus) });
+            string target = Path.Combine(TestFiles.Folder(), "report.docx");
+            StringWriter output = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                consoleHandler.ConsoleCreateWordReport(brokenTemplate, target);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            Assert.Contains("Creation of Word document failed.", output.ToString());
+            Assert.False(File.Exists(target));
+        }
+
+        [Fact]
         public void TheShippedTemplateNamesItsDescriptionVersionAndAuthor()
         {
             TemplateFile templateFile = new TemplateInfoParser().ReadTemplateInfo(template);
