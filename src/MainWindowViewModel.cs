@@ -15,7 +15,6 @@ namespace DrateZa
     public class MainWindowViewModel : ObservableObject
     {
         private readonly Workspace _workspace = new Workspace();
-        private ObservableCollection<Vulnerability> _selectedHostsVulnerabilities = new ObservableCollection<Vulnerability>();
         private ReportWordPageViewModel _reportWordPageViewModel;
 
         public MainWindowViewModel()
@@ -41,14 +40,12 @@ namespace DrateZa
             get { return false; }
         }
 
+        /// <summary>
+        /// The findings of the hosts selected on the vulnerabilities page.
+        /// </summary>
         public ObservableCollection<Vulnerability> SelectedHostsVulnerabilities
         {
-            get { return _selectedHostsVulnerabilities; }
-            set
-            {
-                _selectedHostsVulnerabilities = value;
-                RaisePropertyChanged("SelectedHostsVulnerabilities");
-            }
+            get { return VulnerabilityPageViewModel.SelectedHostsVulnerabilities; }
         }
 
         public ImportFromToolPageViewModel ImportFromToolPageViewModel { get; }
