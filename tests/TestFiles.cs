@@ -45,8 +45,8 @@ namespace JalvaTor.Tests
         }
 
         /// <summary>
-        /// Reads the files through the console handler, with the licence check it starts with,
-        /// and exports the result to a SQLite file whose path is returned.
+        /// Reads the files through the console handler, after the licence check that the console
+        /// runs first.
         /// </summary>
         public static ConsoleHandler ReadWithConsole(List<Tuple<string, Tools>> files, string ipFilter = "")
         {
