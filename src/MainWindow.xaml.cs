@@ -122,6 +122,10 @@ namespace DrateZa
             Page page;
             if (sender == rbSidebarVulnerabilities)
             {
+                // A new page has no selection, so the view model's selection starts empty too.
+                viewModel.VulnerabilityPageViewModel.SelectedHosts = new System.Collections.ObjectModel.ObservableCollection<Host>();
+                viewModel.VulnerabilityPageViewModel.SelectedHostsVulnerabilities = new System.Collections.ObjectModel.ObservableCollection<Vulnerability>();
+                viewModel.VulnerabilityPageViewModel.SelectedVulnerabilities = new System.Collections.ObjectModel.ObservableCollection<Vulnerability>();
                 page = new VulnerabilitiesAllPage { DataContext = viewModel.VulnerabilityPageViewModel };
             }
             else if (sender == rbSidebarFilter)

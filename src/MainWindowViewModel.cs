@@ -56,7 +56,8 @@ namespace DrateZa
 
         /// <summary>
         /// Made when the report page is first opened, since it reads the templates and plugins.
-        /// Its selected hosts are the vulnerabilities page's current selection.
+        /// Its hosts are the workspace's and its selected hosts the vulnerabilities page's current
+        /// selection, each time it is handed out.
         /// </summary>
         public ReportWordPageViewModel ReportWordPageViewModel
         {
@@ -64,8 +65,9 @@ namespace DrateZa
             {
                 if (_reportWordPageViewModel == null)
                 {
-                    _reportWordPageViewModel = new ReportWordPageViewModel { Hosts = _workspace.Hosts };
+                    _reportWordPageViewModel = new ReportWordPageViewModel();
                 }
+                _reportWordPageViewModel.Hosts = _workspace.Hosts;
                 _reportWordPageViewModel.SelectedHosts = VulnerabilityPageViewModel.SelectedHosts;
                 return _reportWordPageViewModel;
             }
@@ -91,8 +93,8 @@ namespace DrateZa
         }
 
         /// <summary>
-        /// Reads a .nsav file; its hosts and read reports replace the workspace's, in the same
-        /// host list that the pages show.
+        /// Reads a .nsav file; its hosts, read reports and filter state replace the workspace's,
+        /// in the same host list that the pages show.
         /// </summary>
         public bool LoadWorkspace(string fileName, out string error)
         {
@@ -106,6 +108,9 @@ namespace DrateZa
                     _workspace.Hosts.Add(host);
                 }
                 _workspace.ReadReports = loaded.ReadReports;
+                loaded.FilterHostsAndVulnerabilitiesHelper.UnFilteredHosts = _workspace.Hosts;
+                _workspace.FilterHostsAndVulnerabilitiesHelper = loaded.FilterHostsAndVulnerabilitiesHelper;
+                FilterPageViewModel.FilterHostsAndVulnerabilitiesHelper = _workspace.FilterHostsAndVulnerabilitiesHelper;
                 return true;
             }
             catch (Exception ex)

@@ -53,16 +53,16 @@ namespace JalvaTor.Tests
         [Fact]
         public void ANessusFileWrittenFromItemsReadsBackWithItsComplianceFields()
         {
-            Host host = new Host { Host_name = "srv", Host_ip = "10.2.0.1", System_type = "server", Operating_system = "Linux", Netbios = "SRV", Mac_address = "", Fqdn = "srv.example", Host_scan_started = "start", Host_scan_ended = "end" };
-            Vulnerability vulnerability = new Vulnerability
-            {
-                Port = 0, Service_name = "general", Protocol = "tcp", Severity = "High", Severity_number = 1, Plugin_id = "21156", Plugin_name = "Password policy", Plugin_family = "Policy Compliance",
-                Cvss3_base_score = 7.5m, Cve_numbers = "", Osvdb_numbers = "", Bid_numbers = "", Compliance_check_name = "Minimum password length", Compliance_result = "FAILED",
-                Compliance_solution = "Set the minimum length to 14.", Compliance_reference = "CIS|1.1.4", Compliance_see_also = "https://policy.example"
-            };
+            string scan = TestFiles.Write("compliance.nessus", "<?xml version=\"1.0\" ?>\n<NessusClientData_v2>\n<Report name=\"r\">" +
+                "<ReportHost name=\"srv\"><HostProperties><tag name=\"host-ip\">10.2.0.1</tag><tag name=\"system-type\">server</tag><tag name=\"operating-system\">Linux</tag></HostProperties>\n" +
+                "<ReportItem port=\"0\" svc_name=\"general\" protocol=\"tcp\" severity=\"3\" pluginID=\"21156\" pluginName=\"Password policy\" pluginFamily=\"Policy Compliance\"><cvss3_base_score>7.5</cvss3_base_score>\n" +
+                "<cm:compliance-check-name>Minimum password length</cm:compliance-check-name>\n<cm:compliance-result>FAILED</cm:compliance-result>\n<cm:compliance-solution>Set the minimum length to 14.</cm:compliance-solution>\n" +
+                "<cm:compliance-reference>CIS|1.1.4</cm:compliance-reference>\n<cm:compliance-see-also>https://policy.example</cm:compliance-see-also>\n</ReportItem></ReportHost></Report></NessusClientData_v2>");
+            Host host = new NessusParser().ImportFile(scan, out string scanError).Single();
+            var items = host.Vulnerabilities.Select(v => new HostVulnerabilityItem(host, v)).ToList();
             string target = Path.Combine(TestFiles.Folder(), "out.nessus");
 
-            string message = new NessusFileFormatCreator().CreateNessusFileFormat(new List<HostVulnerabilityItem> { new HostVulnerabilityItem(host, vulnerability) }, target);
+            string message = new NessusFileFormatCreator().CreateNessusFileFormat(items, target);
             Host read = new NessusParser().ImportFile(target, out string error).Single();
 
             Assert.StartsWith("Data exported successfully", message);

@@ -28,11 +28,23 @@ namespace JalvaTor.Tests
             Assert.Same(mainWindowViewModel.Workspace.Hosts, mainWindowViewModel.VulnerabilityPageViewModel.Hosts);
         }
 
+        private static void filterOnAddressAndSeverity(FilterPageViewModel filter)
+        {
+            filter.IpFilterEnabled = true;
+            filter.IpFilterRangeFrom = "192.0.2.1";
+            filter.IpFilterRangeTo = "192.0.2.25";
+            filter.SeverityFilterEnabled = true;
+            filter.SeverityFilterOperation = FilterOperations.larger_than_or_equal;
+            filter.SeverityFilterSeverity = SeverityLevel.High;
+            filter.ExecuteFiltersCommand.Execute(null);
+        }
+
         [Fact]
-        public void ASavedWorkspaceLoadsBackIntoTheSameHostsAndFindings()
+        public void ASavedWorkspaceLoadsBackIntoTheSameHostsAndFindingsAndItsFilterState()
         {
             MainWindowViewModel saved = new MainWindowViewModel();
             loadDemo(saved);
+            filterOnAddressAndSeverity(saved.FilterPageViewModel);
             string file = Path.Combine(TestFiles.Folder(), "work.nsav");
             MainWindowViewModel loaded = new MainWindowViewModel();
 
@@ -44,6 +56,12 @@ namespace JalvaTor.Tests
             var after = loaded.Workspace.Hosts.SelectMany(h => h.Vulnerabilities).ToList();
             Assert.Equal(before.Select(v => (v.Plugin_id, v.Severity, v.Severity_number, v.Port, v.Cvss3_base_score, v.Solution)), after.Select(v => (v.Plugin_id, v.Severity, v.Severity_number, v.Port, v.Cvss3_base_score, v.Solution)));
             Assert.Same(loaded.Workspace.Hosts, loaded.ImportFromToolPageViewModel.Hosts);
+            Assert.True(loaded.FilterPageViewModel.IpFilterEnabled);
+            loaded.FilterPageViewModel.IpFilterEnabled = false;
+            loaded.FilterPageViewModel.SeverityFilterEnabled = false;
+            loaded.FilterPageViewModel.ExecuteFiltersCommand.Execute(null);
+            Assert.Equal(3, loaded.Workspace.Hosts.Count);
+            Assert.Equal(6, loaded.Workspace.Hosts.Sum(h => h.Vulnerabilities.Count));
             Assert.False(loaded.LoadWorkspace(Path.Combine(TestFiles.Folder(), "missing.nsav"), out string missingError));
             Assert.NotEqual("", missingError);
         }
@@ -55,13 +73,7 @@ namespace JalvaTor.Tests
             loadDemo(mainWindowViewModel);
             FilterPageViewModel filter = mainWindowViewModel.FilterPageViewModel;
 
-            filter.IpFilterEnabled = true;
-            filter.IpFilterRangeFrom = "192.0.2.1";
-            filter.IpFilterRangeTo = "192.0.2.25";
-            filter.SeverityFilterEnabled = true;
-            filter.SeverityFilterOperation = FilterOperations.larger_than_or_equal;
-            filter.SeverityFilterSeverity = SeverityLevel.High;
-            filter.ExecuteFiltersCommand.Execute(null);
+            filterOnAddressAndSeverity(filter);
 
             var hosts = mainWindowViewModel.Workspace.Hosts;
             Assert.Equal(new[] { "192.0.2.10", "192.0.2.20" }, hosts.Select(h => h.Host_ip));

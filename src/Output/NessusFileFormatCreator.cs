@@ -103,44 +103,43 @@ namespace DrateZa.Output
                 XElement tag = new XElement("tag");
                 attribute = new XAttribute("name", "HOST_END");
                 tag.Add(attribute);
-                // Unlike getXElement, these tag values are assigned directly. A null property
-                // throws ArgumentNullException, which fails the whole export.
-                tag.Value = host.Host_scan_ended;
+                // As in getXElement, a null property is written as an empty tag.
+                tag.Value = host.Host_scan_ended ?? string.Empty;
                 hostPropXml.Add(tag);
                 tag = new XElement("tag");
                 attribute = new XAttribute("name", "HOST_START");
                 tag.Add(attribute);
-                tag.Value = host.Host_scan_started;
+                tag.Value = host.Host_scan_started ?? string.Empty;
                 hostPropXml.Add(tag);
                 tag = new XElement("tag");
                 attribute = new XAttribute("name", "system-type");
                 tag.Add(attribute);
-                tag.Value = host.System_type;
+                tag.Value = host.System_type ?? string.Empty;
                 hostPropXml.Add(tag);
                 tag = new XElement("tag");
                 attribute = new XAttribute("name", "operating-system");
                 tag.Add(attribute);
-                tag.Value = host.Operating_system;
+                tag.Value = host.Operating_system ?? string.Empty;
                 hostPropXml.Add(tag);
                 tag = new XElement("tag");
                 attribute = new XAttribute("name", "netbios-name");
                 tag.Add(attribute);
-                tag.Value = host.Netbios;
+                tag.Value = host.Netbios ?? string.Empty;
                 hostPropXml.Add(tag);
                 tag = new XElement("tag");
                 attribute = new XAttribute("name", "host-ip");
                 tag.Add(attribute);
-                tag.Value = host.Host_ip;
+                tag.Value = host.Host_ip ?? string.Empty;
                 hostPropXml.Add(tag);
                 tag = new XElement("tag");
                 attribute = new XAttribute("name", "mac-address");
                 tag.Add(attribute);
-                tag.Value = host.Mac_address;
+                tag.Value = host.Mac_address ?? string.Empty;
                 hostPropXml.Add(tag);
                 tag = new XElement("tag");
                 attribute = new XAttribute("name", "host-fqdn");
                 tag.Add(attribute);
-                tag.Value = host.Fqdn;
+                tag.Value = host.Fqdn ?? string.Empty;
                 hostPropXml.Add(tag);
             }
             response.Add(hostPropXml);
@@ -211,19 +210,19 @@ namespace DrateZa.Output
                 report.Add(getXElement("cvss3_temporal_score", vuln.Cvss3_temporal_score.ToString()));
                 // Each line of Cve_numbers becomes its own cve element. With
                 // StringSplitOptions.None an empty string still yields one empty element, and
-                // blank lines in between are kept as empty elements. A null value throws here and
-                // ends the whole export through the catch in CreateNessusFileFormat.
-                var cveArr = vuln.Cve_numbers.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+                // blank lines in between are kept as empty elements. A null value, a finding that had
+                // none, is written as one empty element like an empty string.
+                var cveArr = (vuln.Cve_numbers ?? string.Empty).Split(new[] { Environment.NewLine }, StringSplitOptions.None);
                 foreach (string cve in cveArr)
                 {
                     report.Add(getXElement("cve", cve));
                 }
-                var osvdbArr = vuln.Osvdb_numbers.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+                var osvdbArr = (vuln.Osvdb_numbers ?? string.Empty).Split(new[] { Environment.NewLine }, StringSplitOptions.None);
                 foreach (string osvdb in osvdbArr)
                 {
                     report.Add(getXElement("osvdb", osvdb));
                 }
-                var bidArr = vuln.Bid_numbers.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+                var bidArr = (vuln.Bid_numbers ?? string.Empty).Split(new[] { Environment.NewLine }, StringSplitOptions.None);
                 foreach (string bid in bidArr)
                 {
                     report.Add(getXElement("bid", bid));

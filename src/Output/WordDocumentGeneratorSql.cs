@@ -255,7 +255,7 @@ namespace DrateZa.Output
             {
                 // The output directory is created when missing, so the CreateNew write later does
                 // not fail on a missing path.
-                DirectoryInfo reportOutputDirectory = new DirectoryInfo(System.IO.Path.GetDirectoryName(fileOutput));
+                DirectoryInfo reportOutputDirectory = new DirectoryInfo(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(fileOutput)));
 
                 if (!reportOutputDirectory.Exists)
                 {

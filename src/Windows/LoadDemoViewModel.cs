@@ -38,6 +38,10 @@ namespace DrateZa.Windows
                     {
                         Hosts.Add(host);
                     }
+                    if (error == string.Empty && (demoHosts == null || demoHosts.Count == 0))
+                    {
+                        error = "The demo file " + DemoFilePath + " could not be read";
+                    }
                     Status = error == string.Empty ? "Demo results loaded" : error;
                 });
             }
