@@ -1,7 +1,8 @@
 namespace DrateZa
 {
     /// <summary>
-    /// A Word report template and what its templateinfo content controls say of it.
+    /// A Word report template and what its templateinfo content controls say of it. Without a
+    /// control for it, the template leaves the new line after table rows to the user's setting.
     /// </summary>
     public class TemplateFile
     {
@@ -13,6 +14,6 @@ namespace DrateZa
         public string VersionNews { get; set; }
         public string Author { get; set; }
         public bool IsFeatured { get; set; }
-        public bool AddNewLineAfterTableRowsContentType { get; set; }
+        public bool AddNewLineAfterTableRowsContentType { get; set; } = true;
     }
 }

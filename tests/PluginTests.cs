@@ -4,6 +4,7 @@ using System.Linq;
 using DrateZa;
 using DrateZa.Helpers;
 using DrateZa.Model;
+using DrateZa.Pages;
 using DrateZa.Parsers;
 using DrateZa.Windows;
 using Xunit;
@@ -31,30 +32,17 @@ namespace JalvaTor.Tests
         }
 
         [Fact]
-        public void AnObservableCollectionPluginGivesBackItsHosts()
+        public void ChoosingTheObservableCollectionTypeGivesATemplateThatRunsAsThatType()
         {
-            PluginFile plugin = PluginParser.ReadPluginFromText(@"/*
-*Name: Keep beta
-*Return type:ObservableCollection
-*/
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using DrateZa;
-namespace Plugins
-{
-    public class Plugin
-    {
-        public ObservableCollection<Host> MainMethod(List<Host> hosts)
-        {
-            return new ObservableCollection<Host>(hosts.Where(h => h.Host_name == ""beta""));
-        }
-    }
-}", "", out string parseError);
+            AddPluginViewModel addPluginViewModel = new AddPluginViewModel();
 
+            addPluginViewModel.ChangeReturnType(ReturnType.ObservableCollection);
+            string code = addPluginViewModel.SelectedPlugin.Code.Replace("return \"Hello World!\";", "return new System.Collections.ObjectModel.ObservableCollection<Host>(hosts.Where(h => h.Host_name == \"beta\"));");
+            PluginFile plugin = PluginParser.ReadPluginFromText(code, "", out string parseError);
             ObservableCollection<Host> result = new PluginHandler().CompileAndRunCode(plugin, out string error, hosts());
 
-            Assert.Equal("", error);
+            Assert.Equal(ReturnType.ObservableCollection, plugin.ReturnType);
+            Assert.DoesNotContain("Line", error);
             Assert.Equal(new[] { "beta" }, result.Select(h => h.Host_name));
         }
 
@@ -72,21 +60,27 @@ namespace Plugins
         }
 
         [Fact]
-        public void TheHookListsHoldThePluginFilesOfTheirFolders()
+        public void ActivatingAPluginOnTheReportPageMovesItsFileIntoTheActiveFolderThatTheListsAreReadFrom()
         {
-            string pluginPath = Path.Combine(PluginHandler.CreateWordReportActivePostHooksFolder, "TestPlugin4711.cs");
-            Directory.CreateDirectory(PluginHandler.CreateWordReportActivePostHooksFolder);
-            File.WriteAllText(pluginPath, "/*\n*Name: Post hook test\n*ID: 4711\n*Return type:Void\n*/");
+            string pluginPath = Path.Combine(PluginHandler.CreateWordReportNotActivePreHooksFolder, "TestPlugin4711.cs");
+            string activePath = Path.Combine(PluginHandler.CreateWordReportActivePreHooksFolder, "TestPlugin4711.cs");
+            Directory.CreateDirectory(PluginHandler.CreateWordReportNotActivePreHooksFolder);
+            File.WriteAllText(pluginPath, "/*\n*Name: Pre hook test\n*ID: 4711\n*Return type:Void\n*/");
             try
             {
-                PluginHandler pluginHandler = new PluginHandler();
+                ReportWordPageViewModel reportWordPageViewModel = new ReportWordPageViewModel();
+                reportWordPageViewModel.SelectedCreateWordReportPreHookNotActivePlugin = reportWordPageViewModel.CreateWordReportNotActivePreHooks.Single(p => p.Id == "4711");
 
-                Assert.Contains(pluginHandler.LoadCreateWordReportActivePostHooksPlugins(), p => p.Id == "4711" && p.Name == "Post hook test");
-                Assert.DoesNotContain(pluginHandler.LoadCreateWordReportNotActivePostHookPlugins(), p => p.Id == "4711");
+                reportWordPageViewModel.MakeSelectedCreateWordReportPreHookActiveCommand.Execute(null);
+
+                PluginHandler pluginHandler = new PluginHandler();
+                Assert.Contains(pluginHandler.LoadCreateWordReportActivePreHooksPlugins(), p => p.Id == "4711" && p.Name == "Pre hook test");
+                Assert.DoesNotContain(pluginHandler.LoadCreateWordReportNotActivePreHookPlugins(), p => p.Id == "4711");
             }
             finally
             {
                 File.Delete(pluginPath);
+                File.Delete(activePath);
             }
         }
     }

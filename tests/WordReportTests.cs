@@ -141,13 +141,14 @@ namespace JalvaTor.Tests
         }
 
         [Fact]
-        public void TheShippedTemplateNamesItsDescriptionVersionAndAuthor()
+        public void TheShippedTemplateNamesItsDescriptionVersionAndAuthorAndLeavesTheNewLineToTheUser()
         {
             TemplateFile templateFile = new TemplateInfoParser().ReadTemplateInfo(template);
 
             Assert.Equal("TemplateSqlReportExample", templateFile.FileName);
             Assert.StartsWith("Example report", templateFile.Description);
             Assert.Equal(new[] { "1.0", "MeldeVex" }, new[] { templateFile.Version, templateFile.Author });
+            Assert.True(templateFile.AddNewLineAfterTableRowsContentType);
         }
     }
 }

@@ -89,20 +89,25 @@ namespace JalvaTor.Tests
         }
 
         [Fact]
-        public void SavingEditedHostsWritesTheHostNameAndReportNameIntoTheHostAndItsFindings()
+        public void SavingEditedHostsWritesTheHostNameIntoTheFindingsAndTheReportNameOnlyWhereItWasChanged()
         {
             MainWindowViewModel mainWindowViewModel = new MainWindowViewModel();
             loadDemo(mainWindowViewModel);
             Host web = mainWindowViewModel.Workspace.Hosts[0];
-            EditHostViewModel editHostViewModel = new EditHostViewModel { Hosts = new System.Collections.ObjectModel.ObservableCollection<Host> { web } };
+            Host db = mainWindowViewModel.Workspace.Hosts[1];
+            db.Vulnerabilities[1].ReportName = "r2";
+            EditHostViewModel editHostViewModel = new EditHostViewModel { Hosts = new System.Collections.ObjectModel.ObservableCollection<Host> { web, db } };
 
             editHostViewModel.PopulateHosts();
             editHostViewModel.EditedHosts[0].Host_name = "www.demo.example";
             editHostViewModel.EditedHosts[0].ReportName = "January scan";
+            editHostViewModel.EditedHosts[1].Operating_system = "Linux";
             editHostViewModel.SaveResultsCommand.Execute(null);
 
             Assert.Equal(new[] { "www.demo.example", "192.0.2.10" }, new[] { web.Host_name, web.Host_ip });
             Assert.All(web.Vulnerabilities, v => Assert.Equal(new[] { "www.demo.example", "January scan" }, new[] { v.Host_name, v.ReportName }));
+            Assert.Equal("Linux", db.Operating_system);
+            Assert.Equal(new[] { "demo.nessus", "r2" }, db.Vulnerabilities.Select(v => v.ReportName));
         }
     }
 }

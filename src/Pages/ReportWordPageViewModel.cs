@@ -587,6 +587,18 @@ namespace DrateZa.Pages
             }
         }
 
+        /// <summary>
+        /// Moves a plugin's file into the folder of the list it joins, so that the lists read back
+        /// from the folders keep it there.
+        /// </summary>
+        private static void movePluginFile(PluginFile plugin, string folder)
+        {
+            Directory.CreateDirectory(folder);
+            string target = Path.Combine(folder, Path.GetFileName(plugin.Path));
+            File.Move(plugin.Path, target);
+            plugin.Path = target;
+        }
+
         private void loadCreateWordReportNotActivePreHooks()
         {
             PluginHandler p = new PluginHandler();
@@ -599,6 +611,7 @@ namespace DrateZa.Pages
         /// </summary>
         private void makeSelectedCreateWordReportPreHookNotActiveCommandExecute()
         {
+            movePluginFile(SelectedCreateWordReportPreHookActivePlugin, PluginHandler.CreateWordReportNotActivePreHooksFolder);
             CreateWordReportNotActivePreHooks.Add(SelectedCreateWordReportPreHookActivePlugin);
             CreateWordReportActivePreHooks.Remove(SelectedCreateWordReportPreHookActivePlugin);
         }
@@ -615,6 +628,7 @@ namespace DrateZa.Pages
 
         private void makeSelectedCreateWordReportPreHookActiveCommandExecute()
         {
+            movePluginFile(SelectedCreateWordReportPreHookNotActivePlugin, PluginHandler.CreateWordReportActivePreHooksFolder);
             CreateWordReportActivePreHooks.Add(SelectedCreateWordReportPreHookNotActivePlugin);
             CreateWordReportNotActivePreHooks.Remove(SelectedCreateWordReportPreHookNotActivePlugin);
         }
@@ -735,6 +749,7 @@ namespace DrateZa.Pages
 
         private void makeSelectedCreateWordReportPostHookNotActiveCommandExecute()
         {
+            movePluginFile(SelectedCreateWordReportPostHookActivePlugin, PluginHandler.CreateWordReportNotActivePostHooksFolder);
             CreateWordReportNotActivePostHooks.Add(SelectedCreateWordReportPostHookActivePlugin);
             CreateWordReportActivePostHooks.Remove(SelectedCreateWordReportPostHookActivePlugin);
         }
@@ -751,6 +766,7 @@ namespace DrateZa.Pages
 
         private void makeSelectedCreateWordReportPostHookActiveCommandExecute()
         {
+            movePluginFile(SelectedCreateWordReportPostHookNotActivePlugin, PluginHandler.CreateWordReportActivePostHooksFolder);
             CreateWordReportActivePostHooks.Add(SelectedCreateWordReportPostHookNotActivePlugin);
             CreateWordReportNotActivePostHooks.Remove(SelectedCreateWordReportPostHookNotActivePlugin);
         }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Text.RegularExpressions;
 using System.Windows.Input;
 using DrateZa.Helpers;
 using DrateZa.Model;
@@ -127,6 +128,19 @@ namespace Plugins
         private bool runScriptCommandCanExecute()
         {
             return true;
+        }
+
+        /// <summary>
+        /// Sets the plugin's return type and rewrites its code to match: the header's "Return type"
+        /// line and MainMethod's declared type, fully named since the template has no using for
+        /// ObservableCollection.
+        /// </summary>
+        public void ChangeReturnType(ReturnType returnType)
+        {
+            string typeName = returnType == ReturnType.Void ? "void" : returnType == ReturnType.String ? "string" : "System.Collections.ObjectModel.ObservableCollection<Host>";
+            this.SelectedPlugin.ReturnType = returnType;
+            this.SelectedPlugin.Code = new Regex(@"\*Return type:[^\r\n]*").Replace(this.SelectedPlugin.Code, "*Return type:" + returnType, 1);
+            this.SelectedPlugin.Code = new Regex(@"(?<=public\s+)\S+(?=\s+MainMethod\s*\()").Replace(this.SelectedPlugin.Code, typeName, 1);
         }
 
         /// <summary>

@@ -53,9 +53,10 @@ namespace DrateZa.Windows
         {
             AddPluginViewModel vm = (AddPluginViewModel)this.DataContext;
             // The code is copied before ReturnType changes, so edits made in the editor are kept
-            // with the new type.
+            // with the new type, and the code rewritten for it is shown.
             vm.SelectedPlugin.Code = this.avalonTextEditor.Text;
-            vm.SelectedPlugin.ReturnType = (ReturnType)this.cmbReturnType.SelectedItem;
+            vm.ChangeReturnType((ReturnType)this.cmbReturnType.SelectedItem);
+            this.avalonTextEditor.Text = vm.SelectedPlugin.Code;
         }
 
         private void myAddPluginWindow_Loaded(object sender, RoutedEventArgs e)

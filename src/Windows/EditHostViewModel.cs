@@ -30,8 +30,8 @@ namespace DrateZa.Windows
         }
 
         /// <summary>
-        /// Writes each row back into its host; the host name and report name also go into the
-        /// host's findings.
+        /// Writes each row back into its host; the host name also goes into the host's findings,
+        /// and the report name too when it was changed in the row.
         /// </summary>
         public ICommand SaveResultsCommand
         {
@@ -41,11 +41,15 @@ namespace DrateZa.Windows
                 {
                     for (int i = 0; i < EditedHosts.Count; i++)
                     {
+                        bool reportNameChanged = EditedHosts[i].ReportName != Hosts[i].Vulnerabilities.FirstOrDefault()?.ReportName;
                         HostVulnerabilityItem.CopyProperties(EditedHosts[i], Hosts[i]);
                         foreach (Vulnerability vulnerability in Hosts[i].Vulnerabilities)
                         {
                             vulnerability.Host_name = EditedHosts[i].Host_name;
-                            vulnerability.ReportName = EditedHosts[i].ReportName;
+                            if (reportNameChanged)
+                            {
+                                vulnerability.ReportName = EditedHosts[i].ReportName;
+                            }
                         }
                     }
                 });
