@@ -219,15 +219,13 @@ namespace DrateZa
 
             // execute filters and create two data sources, one for filtered one for 
             // a temporary hosts and vulnerabilities report
-            if (SeverityFilterEnabled) 
-            { 
-                // Severity runs before the IP filter, so hosts later hidden by IP may already hold
-                // a copy in the hidden-findings list.
-                severityFilterExecute();
-            }
             if (IpFilterEnabled)
             {
                 ipFilterExecute();
+            }
+            if (SeverityFilterEnabled) 
+            { 
+                severityFilterExecute();
             }
             if (ComplianceCheckResultFilterEnabled)
             {

@@ -79,8 +79,16 @@ namespace JalvaTor.Tests
             Assert.Equal(new[] { "192.0.2.10", "192.0.2.20" }, hosts.Select(h => h.Host_ip));
             Assert.Equal(new[] { "High", "Critical" }, hosts.SelectMany(h => h.Vulnerabilities).Select(v => v.Severity));
 
+            filter.ComplianceCheckResultFilterEnabled = true;
+            filter.ExecuteFiltersCommand.Execute(null);
+            filter.ExecuteFiltersCommand.Execute(null);
+
+            Assert.Equal("Filter executed", filter.Status);
+            Assert.Equal(new[] { "192.0.2.10", "192.0.2.20" }, hosts.Select(h => h.Host_ip));
+
             filter.IpFilterEnabled = false;
             filter.SeverityFilterEnabled = false;
+            filter.ComplianceCheckResultFilterEnabled = false;
             filter.ExecuteFiltersCommand.Execute(null);
 
             Assert.Equal(new[] { "192.0.2.10", "192.0.2.20", "192.0.2.30" }, hosts.Select(h => h.Host_ip).OrderBy(ip => ip));
