@@ -26,10 +26,13 @@ namespace JalvaTor.Tests
         }
 
         [Fact]
-        public void AFileOfAnotherFormatIsReportedAndTheNextFileIsStillRead()
+        public void AFileOfAnotherFormatOrAMissingFileIsReportedAndAHostThatCannotBeReadIsLeftOut()
         {
             string notNessus = TestFiles.Write("notes.txt", "plain text\nnot a scan\n");
-            var files = new List<Tuple<string, Tools>> { Tuple.Create(notNessus, Tools.Nessus), Tuple.Create(TestFiles.Nessus("10.0.0.9"), Tools.Nessus) };
+            string missing = Path.Combine(TestFiles.Folder(), "missing.nessus");
+            string scan = TestFiles.Nessus("10.0.0.9");
+            File.WriteAllText(scan, File.ReadAllText(scan).Replace("<Report name=\"r\">", "<Report name=\"r\"><ReportHost name=\"no properties\"/>"));
+            var files = new List<Tuple<string, Tools>> { Tuple.Create(notNessus, Tools.Nessus), Tuple.Create(missing, Tools.Nessus), Tuple.Create(scan, Tools.Nessus) };
             StringWriter output = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(output);
@@ -38,6 +41,8 @@ namespace JalvaTor.Tests
                 var consoleHandler = TestFiles.ReadWithConsole(files);
 
                 Assert.Contains("not a Nessus v2 file", output.ToString());
+                Assert.Contains("Could not find file", output.ToString());
+                Assert.Contains("Identified 1 hosts.", output.ToString());
                 Assert.Equal(new[] { "10.0.0.9" }, TestFiles.ExportedRows(consoleHandler, "Host_ip").Select(r => (string)r[0]));
             }
             finally

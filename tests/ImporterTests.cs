@@ -141,6 +141,38 @@ namespace JalvaTor.Tests
         }
 
         [Fact]
+        public void NcatsRowsGroupByAddressAndReadTheirScoreWithADotInAnyLocale()
+        {
+            string file = TestFiles.Write("ncats.csv", "owner,unused,ip,port,severity,first,last,age,cvss,cve,name,description,solution,source,plugin\n" +
+                "ACME,,192.0.2.30,443,3,2026-01-01,2026-02-01,31,7.5,CVE-2024-0001,TLS issue,\"Old TLS, still on\",Upgrade,scanner,10001\n" +
+                "ACME,,192.0.2.30,22,0,2026-01-01,2026-02-01,31,,,SSH seen,Banner,None,scanner,10002\n" +
+                "ACME,,192.0.2.31,80,4,2026-01-01,2026-02-01,31,10.0,,HTTP,Bad,Fix,scanner,10003\n");
+
+            var hosts = TestFiles.UnderCommaLocale(() => new NcatsParser().ImportFile(file, out string error));
+
+            Assert.Equal(new[] { "192.0.2.30", "192.0.2.31" }, hosts.Select(h => h.Host_ip));
+            Assert.Equal(new[] { "High:1:7.5:Old TLS, still on", "Informational:4:0:Banner" },
+                hosts[0].Vulnerabilities.Select(v => v.Severity + ":" + v.Severity_number + ":" + v.Cvss_base_score.ToString(System.Globalization.CultureInfo.InvariantCulture) + ":" + v.Description));
+        }
+
+        [Fact]
+        public void NexposeFindingsTakeTheirDefinitionWithItsScoreInAnyLocaleAndAServiceWithoutTestsIsInformational()
+        {
+            string file = TestFiles.Write("nexpose.xml", @"<NexposeReport version=""2.0""><nodes>
+<node address=""192.0.2.40""><names><name>web.example</name></names><endpoints>
+<endpoint protocol=""tcp"" port=""443""><services><service name=""HTTPS""><tests><test id=""ssl-weak-ciphers"">Offered: RC4</test></tests></service></services></endpoint>
+<endpoint protocol=""tcp"" port=""22""><services><service name=""SSH""/></services></endpoint></endpoints></node></nodes>
+<VulnerabilityDefinitions><vulnerability id=""ssl-weak-ciphers"" title=""Weak SSL ciphers"" severity=""5"" cvssScore=""7.5""><description>Old ciphers.</description><solution>Disable them.</solution></vulnerability></VulnerabilityDefinitions></NexposeReport>");
+
+            var hosts = TestFiles.UnderCommaLocale(() => new NexposeParser().ImportFile(file, out string error));
+
+            Host host = Assert.Single(hosts);
+            Assert.Equal(new[] { "192.0.2.40", "web.example" }, new[] { host.Host_ip, host.Fqdn });
+            Assert.Equal(new[] { "443:High:7.5:Weak SSL ciphers:Offered: RC4", "22:Informational:0:SSH detection:Port 22/tcp was found to be open" },
+                host.Vulnerabilities.Select(v => v.Port + ":" + v.Severity + ":" + v.Cvss_base_score.ToString(System.Globalization.CultureInfo.InvariantCulture) + ":" + v.Plugin_name + ":" + v.Synopsis));
+        }
+
+        [Fact]
         public void EachParserGivesAMessageForAFileOfAnotherFormat()
         {
             string file = TestFiles.Write("other.xml", "<something/>");

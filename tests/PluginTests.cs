@@ -47,6 +47,14 @@ namespace JalvaTor.Tests
         }
 
         [Fact]
+        public void AHeaderValueIsTheTextAfterItsLabelWhereverTheLabelStandsOnTheLine()
+        {
+            PluginFile plugin = PluginParser.ReadPluginFromText("/*\n    *Name: Indented name\n// ID: 4712\n*Version:\nAuthor:\n*Return type:Void\n*/", "", out string error);
+
+            Assert.Equal(new[] { "Indented name", "4712", "", "" }, new[] { plugin.Name, plugin.Id, plugin.Version, plugin.Author });
+        }
+
+        [Fact]
         public void ACompileErrorIsGivenWithItsLineAndARunErrorWithItsMessage()
         {
             PluginFile broken = new PluginFile { ReturnType = ReturnType.Void, Code = "namespace Plugins\n{\n    public class Plugin\n    {\n        public void MainMethod(System.Collections.Generic.List<DrateZa.Host> hosts) { int x = }\n    }\n}" };

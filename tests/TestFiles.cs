@@ -57,6 +57,23 @@ namespace JalvaTor.Tests
         }
 
         /// <summary>
+        /// Runs the call under a culture whose decimal mark is a comma.
+        /// </summary>
+        public static T UnderCommaLocale<T>(Func<T> call)
+        {
+            System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                return call();
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        /// <summary>
         /// Rows of the console's SQLite export: one list of the named columns per row, by id.
         /// </summary>
         public static List<object[]> ExportedRows(ConsoleHandler consoleHandler, string columns)

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
 using DrateZa;
 using DrateZa.Database;
 using DrateZa.Helpers;
@@ -149,6 +150,22 @@ namespace JalvaTor.Tests
             Assert.StartsWith("Example report", templateFile.Description);
             Assert.Equal(new[] { "1.0", "MeldeVex" }, new[] { templateFile.Version, templateFile.Author });
             Assert.True(templateFile.AddNewLineAfterTableRowsContentType);
+        }
+
+        [Fact]
+        public void TemplateInformationIsReadFromAnInlineContentControlToo()
+        {
+            string copy = Path.Combine(TestFiles.Folder(), "Inline.docx");
+            File.Copy(template, copy);
+            using (WordprocessingDocument document = WordprocessingDocument.Open(copy, true))
+            {
+                Body body = document.MainDocumentPart.Document.Body;
+                body.InsertBefore(new Paragraph(new SdtRun(new SdtProperties(new Tag { Val = "templateversionnews" }), new SdtContentRun(new Run(new Text("Inline news"))))), body.Elements<SectionProperties>().First());
+            }
+
+            TemplateFile templateFile = new TemplateInfoParser().ReadTemplateInfo(copy);
+
+            Assert.Equal(new[] { "Inline news", "MeldeVex" }, new[] { templateFile.VersionNews, templateFile.Author });
         }
     }
 }

@@ -164,10 +164,11 @@ namespace DrateZa.Parsers
                 vulnerability.Severity_number = 0;
             }
 
-            // The one score column fills both CVSS fields; Convert.ToDecimal follows the current
-            // culture, so "7,5" and "7.5" parse differently by locale.
-            vulnerability.Cvss_base_score = Convert.ToDecimal(cvss_base_score);
-            vulnerability.Cvss3_base_score = Convert.ToDecimal(cvss_base_score);
+            // The one score column fills both CVSS fields; it is read with a dot as decimal mark
+            // whatever the locale, and a blank cell gives 0.
+            decimal.TryParse(cvss_base_score, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out decimal cvss_base_value);
+            vulnerability.Cvss_base_score = cvss_base_value;
+            vulnerability.Cvss3_base_score = cvss_base_value;
             vulnerability.Cve_numbers = cve;
             vulnerability.Plugin_name = name;
             vulnerability.Synopsis = description;

@@ -101,11 +101,12 @@ namespace DrateZa.Parsers
                             if (element != null)
                             {
                                 Host reportHostInformation = new();
-                                // The return value is ignored. A host that fails to parse arrives
-                                // here as null and is still added.
-                                this.parseXmlHostElements(element, out reportHostInformation, reportName, includeFilterInformational, includeFilterLow, includeFilterMedium, includeFilterHigh, includeFilterCritical, nessusSetSeverityBasedOnCvssV3BaseScore);
-                                hostsInFile.Add(reportHostInformation);
-                                hostCount++;
+                                // A host that fails to parse has been logged and is left out.
+                                if (this.parseXmlHostElements(element, out reportHostInformation, reportName, includeFilterInformational, includeFilterLow, includeFilterMedium, includeFilterHigh, includeFilterCritical, nessusSetSeverityBasedOnCvssV3BaseScore))
+                                {
+                                    hostsInFile.Add(reportHostInformation);
+                                    hostCount++;
+                                }
                             }
                             element = null;
                         }
@@ -116,14 +117,15 @@ namespace DrateZa.Parsers
                     }
                 }
 
-                // A null result means an exception was logged. An empty collection means the file
-                // had no ReportHost elements.
+                // A null result means an exception was logged and its message given back. An
+                // empty collection means the file had no ReportHost elements.
                 return hostsInFile;
             }
             catch (Exception ex)
             {
                 Log.log.Error(ex.Message);
                 Log.log.Error(ex.ToString());
+                errorMessage = ex.Message;
                 return null;
             }
             finally
@@ -455,10 +457,10 @@ namespace DrateZa.Parsers
                     newVuln.Compliance_reference = listTag.Element("compliance-reference")?.Value;
                     newVuln.Compliance_see_also = listTag.Element("compliance-see-also")?.Value;
                     // The compliance solution goes after the standard solution on a new line. It
-                    // is used alone only when Solution is an empty string.
+                    // is used alone when there is no standard solution.
                     if (listTag.Element("compliance-solution")?.Value != null)
                     {
-                        if (newVuln.Solution == string.Empty)
+                        if (string.IsNullOrEmpty(newVuln.Solution))
                         {
                             newVuln.Solution = listTag.Element("compliance-solution")?.Value;
                         }
@@ -469,7 +471,7 @@ namespace DrateZa.Parsers
                     }
                     if (listTag.Element("compliance-see-also")?.Value != null)
                     {
-                        if (newVuln.See_also == string.Empty)
+                        if (string.IsNullOrEmpty(newVuln.See_also))
                         {
                             newVuln.See_also = listTag.Element("compliance-see-also")?.Value;
                         }

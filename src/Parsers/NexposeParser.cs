@@ -240,8 +240,9 @@ namespace DrateZa.Parsers
                 decimal cvss_base_value;
                 if (vuln.Attribute("cvssScore") != null)
                 {
-                    // TryParse leaves the score unset on bad text instead of failing the import.
-                    if (decimal.TryParse(vuln.Attribute("cvssScore").Value, out cvss_base_value))
+                    // TryParse leaves the score unset on bad text instead of failing the import; the
+                    // score is read with a dot as decimal mark whatever the locale.
+                    if (decimal.TryParse(vuln.Attribute("cvssScore").Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out cvss_base_value))
                     {
                         vulnerability.Cvss_base_score = cvss_base_value;
                     }

@@ -74,18 +74,18 @@ namespace DrateZa.Parsers
                 // This replaces the placeholder set above with the full script text.
                 pluginInfo.Code = pluginText;
                 // Split the text into lines
-                string[] lines = pluginText.Split(new string[] { Environment.NewLine, },
+                string[] lines = pluginText.Split(new string[] { "\r\n", "\n" },
                    StringSplitOptions.None
                    );
                 // Search for the specific word in the file
                 string searchWord = "Name:";
                 // The first line that contains the label anywhere in it is used, even inside the
-                // code body.
+                // code body; its value is the text after the label.
                 string? result = lines.FirstOrDefault(line => line.Contains(searchWord));
                 if (result != null)
                 {
                     // Assign the value to the Name property
-                    pluginInfo.Name = result.Substring(searchWord.Length + 1).Trim();
+                    pluginInfo.Name = result.Substring(result.IndexOf(searchWord) + searchWord.Length).Trim();
 
                 }
                 searchWord = "ID:";
@@ -93,7 +93,7 @@ namespace DrateZa.Parsers
                 if (result != null)
                 {
                     // Assign the value to the Id property
-                    pluginInfo.Id = result.Substring(searchWord.Length + 1).Trim();
+                    pluginInfo.Id = result.Substring(result.IndexOf(searchWord) + searchWord.Length).Trim();
 
                 }
                 searchWord = "Description:";
@@ -101,7 +101,7 @@ namespace DrateZa.Parsers
                 if (result != null)
                 {
                     // Assign the value to the Description property
-                    pluginInfo.Description = result.Substring(searchWord.Length + 1).Trim();
+                    pluginInfo.Description = result.Substring(result.IndexOf(searchWord) + searchWord.Length).Trim();
 
                 }
                 searchWord = "Author:";
@@ -109,7 +109,7 @@ namespace DrateZa.Parsers
                 if (result != null)
                 {
                     // Assign the value to the Author property
-                    pluginInfo.Author = result.Substring(searchWord.Length + 1).Trim();
+                    pluginInfo.Author = result.Substring(result.IndexOf(searchWord) + searchWord.Length).Trim();
 
                 }
                 searchWord = "Version:";
@@ -117,7 +117,7 @@ namespace DrateZa.Parsers
                 if (result != null)
                 {
                     // Assign the value to the Version property
-                    pluginInfo.Version = result.Substring(searchWord.Length + 1).Trim();
+                    pluginInfo.Version = result.Substring(result.IndexOf(searchWord) + searchWord.Length).Trim();
 
                 }
                 searchWord = "Return type:";
@@ -127,7 +127,7 @@ namespace DrateZa.Parsers
                 if (result != null)
                 {
                     // Assign the value to the ReturnType property
-                    pluginInfo.ReturnType = (ReturnType)Enum.Parse(typeof(ReturnType), result.Substring(searchWord.Length + 1).Trim());
+                    pluginInfo.ReturnType = (ReturnType)Enum.Parse(typeof(ReturnType), result.Substring(result.IndexOf(searchWord) + searchWord.Length).Trim());
 
                 }
 

@@ -30,8 +30,9 @@ namespace DrateZa.Parsers
                     WordprocessingDocument.Open(filePath, false))
                 {
                     Log.log.Debug("Parsing metadata from document " + filePath);
-                    // Every content control in the main body is checked. If a tag appears more
-                    // than once, the last match wins.
+                    // Every content control in the main body is checked, block or inline, and its
+                    // value is the text of its content. If a tag appears more than once, the last
+                    // match wins.
                     foreach (var sdt in wordDoc.MainDocumentPart.Document.Descendants<DocumentFormat.OpenXml.Wordprocessing.SdtElement>())
                     {
                         var tagElement = sdt.Elements<DocumentFormat.OpenXml.Wordprocessing.SdtProperties>().FirstOrDefault().Elements<DocumentFormat.OpenXml.Wordprocessing.Tag>().FirstOrDefault();
@@ -41,12 +42,12 @@ namespace DrateZa.Parsers
                             // case.
                             if (tagElement.Val.ToString().ToLower() == "templatedescription")
                             {
-                                var text = sdt.Elements<DocumentFormat.OpenXml.Wordprocessing.SdtContentBlock>().FirstOrDefault();
+                                var text = sdt.Elements().FirstOrDefault(e => e.LocalName == "sdtContent");
                                 resultTemplateFile.Description = text.InnerText;
                             }
                             if (tagElement.Val.ToString().ToLower() == "templateimage")
                             {
-                                var text = sdt.Elements<DocumentFormat.OpenXml.Wordprocessing.SdtContentBlock>().FirstOrDefault();
+                                var text = sdt.Elements().FirstOrDefault(e => e.LocalName == "sdtContent");
                                 // The image name is resolved against an Images folder beside the
                                 // template. For example, C:\T\a.docx with "x.png" gives
                                 // C:\T\Images\x.png.
@@ -55,29 +56,29 @@ namespace DrateZa.Parsers
                             }
                             if (tagElement.Val.ToString().ToLower() == "templateversion")
                             {
-                                var text = sdt.Elements<DocumentFormat.OpenXml.Wordprocessing.SdtContentBlock>().FirstOrDefault();
+                                var text = sdt.Elements().FirstOrDefault(e => e.LocalName == "sdtContent");
                                 resultTemplateFile.Version = text.InnerText;
                             }
                             if (tagElement.Val.ToString().ToLower() == "templateversionnews")
                             {
-                                var text = sdt.Elements<DocumentFormat.OpenXml.Wordprocessing.SdtContentBlock>().FirstOrDefault();
+                                var text = sdt.Elements().FirstOrDefault(e => e.LocalName == "sdtContent");
                                 resultTemplateFile.VersionNews = text.InnerText;
                             }
                             if (tagElement.Val.ToString().ToLower() == "templateauthor")
                             {
-                                var text = sdt.Elements<DocumentFormat.OpenXml.Wordprocessing.SdtContentBlock>().FirstOrDefault();
+                                var text = sdt.Elements().FirstOrDefault(e => e.LocalName == "sdtContent");
                                 resultTemplateFile.Author = text.InnerText;
                             }
                             if (tagElement.Val.ToString().ToLower() == "templateisfeatured")
                             {
-                                var text = sdt.Elements<DocumentFormat.OpenXml.Wordprocessing.SdtContentBlock>().FirstOrDefault();
+                                var text = sdt.Elements().FirstOrDefault(e => e.LocalName == "sdtContent");
                                 // Boolean.Parse accepts only "true" or "false" in any case. Other
                                 // text throws and the catch below handles it.
                                 resultTemplateFile.IsFeatured = Boolean.Parse(text.InnerText);
                             }
                             if (tagElement.Val.ToString().ToLower() == "templateaddnewlineaftertablerowscontenttype")
                             {
-                                var text = sdt.Elements<DocumentFormat.OpenXml.Wordprocessing.SdtContentBlock>().FirstOrDefault();
+                                var text = sdt.Elements().FirstOrDefault(e => e.LocalName == "sdtContent");
                                 resultTemplateFile.AddNewLineAfterTableRowsContentType = Boolean.Parse(text.InnerText);
                             }
                         }
