@@ -62,12 +62,13 @@ namespace JalvaTor.Tests
             var items = host.Vulnerabilities.Select(v => new HostVulnerabilityItem(host, v)).ToList();
             string target = Path.Combine(TestFiles.Folder(), "out.nessus");
 
-            string message = new NessusFileFormatCreator().CreateNessusFileFormat(items, target);
+            string message = TestFiles.UnderCommaLocale(() => new NessusFileFormatCreator().CreateNessusFileFormat(items, target));
             Host read = new NessusParser().ImportFile(target, out string error).Single();
 
             Assert.StartsWith("Data exported successfully", message);
             Assert.Equal(new[] { "srv", "10.2.0.1", "server", "Linux" }, new[] { read.Host_name, read.Host_ip, read.System_type, read.Operating_system });
             Vulnerability back = read.Vulnerabilities.Single();
+            Assert.Equal(7.5m, back.Cvss3_base_score);
             Assert.Equal(new object[] { "High", 1, "Password policy", "Minimum password length", "FAILED", "Set the minimum length to 14.", "CIS|1.1.4", "https://policy.example" },
                 new object[] { back.Severity, back.Severity_number, back.Plugin_name, back.Compliance_check_name, back.Compliance_result, back.Compliance_solution, back.Compliance_reference, back.Compliance_see_also });
         }

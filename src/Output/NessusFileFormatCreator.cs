@@ -201,13 +201,13 @@ namespace DrateZa.Output
                 report.Add(getXElement("patch_publication_date", vuln.Patch_publication_date));
                 report.Add(getXElement("plugin_modification_date", vuln.Plugin_modification_date));
                 report.Add(getXElement("stig_severity", vuln.Stig_severity));
-                // The numeric scores are written with ToString, which formats them using the
+                // The numeric scores are written with a dot as decimal mark, whatever the
                 // current culture.
-                report.Add(getXElement("vpr_score", vuln.Vpr_score.ToString()));
-                report.Add(getXElement("cvss_base_score", vuln.Cvss_base_score.ToString()));
-                report.Add(getXElement("cvss3_base_score", vuln.Cvss3_base_score.ToString()));
-                report.Add(getXElement("cvss_temporal_score", vuln.Cvss_temporal_score.ToString()));
-                report.Add(getXElement("cvss3_temporal_score", vuln.Cvss3_temporal_score.ToString()));
+                report.Add(getXElement("vpr_score", vuln.Vpr_score.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                report.Add(getXElement("cvss_base_score", vuln.Cvss_base_score.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                report.Add(getXElement("cvss3_base_score", vuln.Cvss3_base_score.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                report.Add(getXElement("cvss_temporal_score", vuln.Cvss_temporal_score.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                report.Add(getXElement("cvss3_temporal_score", vuln.Cvss3_temporal_score.ToString(System.Globalization.CultureInfo.InvariantCulture)));
                 // Each line of Cve_numbers becomes its own cve element. With
                 // StringSplitOptions.None an empty string still yields one empty element, and
                 // blank lines in between are kept as empty elements. A null value, a finding that had

@@ -189,12 +189,12 @@ namespace DrateZa.Output
                             // Replaces any existing shading. The cell must already have tcPr,
                             // otherwise this throws and ends the post processor.
                             cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear, Fill = colorToHexConverter(informationalColor) };
-                            // Font colour is written only when automatic font colour is off. It
-                            // requires at least one run with run properties in the cell.
+                            // Font colour is written only when automatic font colour is off, and
+                            // only where the cell has a run with run properties.
                             if (!DrateZa.Properties.Settings.Default.SeverityFontColorAutomatic)
                             {
                                 // Only the first run properties are changed
-                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault().Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(informationalFontColor).Replace("#", string.Empty) };
+                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault()?.Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(informationalFontColor).Replace("#", string.Empty) };
                             }
                         }
                         else if (cell.InnerText.ToLower() == DrateZa.Properties.Settings.Default.SeverityColorLowName.ToLower())
@@ -203,7 +203,7 @@ namespace DrateZa.Output
                             if (!DrateZa.Properties.Settings.Default.SeverityFontColorAutomatic)
                             {
                                 // Only the first run properties are changed
-                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault().Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(lowFontColor).Replace("#", string.Empty) };
+                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault()?.Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(lowFontColor).Replace("#", string.Empty) };
                             }
                         }
                         else if (cell.InnerText.ToLower() == DrateZa.Properties.Settings.Default.SeverityColorMediumName.ToLower())
@@ -212,7 +212,7 @@ namespace DrateZa.Output
                             if (!DrateZa.Properties.Settings.Default.SeverityFontColorAutomatic)
                             {
                                 // Only the first run properties are changed
-                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault().Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(mediumFontColor).Replace("#", string.Empty) };
+                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault()?.Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(mediumFontColor).Replace("#", string.Empty) };
                             }
                         }
                         else if (cell.InnerText.ToLower() == DrateZa.Properties.Settings.Default.SeverityColorHighName.ToLower())
@@ -221,7 +221,7 @@ namespace DrateZa.Output
                             if (!DrateZa.Properties.Settings.Default.SeverityFontColorAutomatic)
                             {
                                 // Only the first run properties are changed
-                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault().Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(highFontColor).Replace("#", string.Empty) };
+                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault()?.Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(highFontColor).Replace("#", string.Empty) };
                             }
                         }
                         else if (cell.InnerText.ToLower() == DrateZa.Properties.Settings.Default.SeverityColorCriticalName.ToLower())
@@ -230,7 +230,7 @@ namespace DrateZa.Output
                             if (!DrateZa.Properties.Settings.Default.SeverityFontColorAutomatic)
                             {
                                 // Only the first run properties are changed
-                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault().Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(criticalFontColor).Replace("#", string.Empty) };
+                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault()?.Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(criticalFontColor).Replace("#", string.Empty) };
                             }
                         }
                     }
@@ -1092,30 +1092,27 @@ namespace DrateZa.Output
 
                                     string[] tableColumnsArray = tableColumns.ToArray();
 
-                                    // Sized for one result row: each column becomes its own series
-                                    // holding one value, and rowCount advances per column. With
-                                    // two or more rows, the index passes the array length.
+                                    // Each column becomes its own series, holding one value for
+                                    // each result row.
                                     double[][] tableValues = new double[tempDataTable.Columns.Count][];
                                     {
-                                        int rowCount = 0;
-
                                         foreach (DataRow row in tableValuesX)
                                         {
                                             List<double> tableValuesRow = new List<double>();
                                             foreach (DataColumn column in tempDataTable.Columns)
                                             {
                                                 tableValuesRow.Add(Convert.ToDouble(row[column].ToString()));
-                                                tableValues[rowCount++] = new double[] { Convert.ToDouble(row[column].ToString()) };
+                                                tableValues[column.Ordinal] = (tableValues[column.Ordinal] ?? new double[0]).Append(Convert.ToDouble(row[column].ToString())).ToArray();
                                             }
                                         }
 
-                                        // Bar layout: the column names are the series, and a
-                                        // single category named "Series" holds one value per
-                                        // series.
+                                        // Bar layout: the column names are the series, and each
+                                        // result row is a category named "Series" that holds one
+                                        // value per series.
                                         ChartData chartData = new ChartData()
                                         {
                                             SeriesNames = tableColumnsArray,
-                                            CategoryNames = (new string[] { "Series" }),
+                                            CategoryNames = Enumerable.Repeat("Series", tableValuesX.Count).ToArray(),
                                             CategoryDataType = OpenXmlPowerTools.ChartDataType.String,
                                             Values = tableValues
                                         };

@@ -413,23 +413,23 @@ namespace DrateZa.Output
                                 {
                                     if (cell.InnerText == "Informational")
                                     {
-                                        cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Fill = ((colorToHexConverter(colorInformationalSeverity))) };
+                                        cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear, Fill = ((colorToHexConverter(colorInformationalSeverity))) };
                                     }
                                     else if (cell.InnerText == "Low")
                                     {
-                                        cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Fill = ((colorToHexConverter(colorLowSeverity))) };
+                                        cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear, Fill = ((colorToHexConverter(colorLowSeverity))) };
                                     }
                                     else if (cell.InnerText == "Medium")
                                     {
-                                        cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Fill = ((colorToHexConverter(colorMediumSeverity))) };
+                                        cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear, Fill = ((colorToHexConverter(colorMediumSeverity))) };
                                     }
                                     else if (cell.InnerText == "High")
                                     {
-                                        cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Fill = ((colorToHexConverter(colorHighSeverity))) };
+                                        cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear, Fill = ((colorToHexConverter(colorHighSeverity))) };
                                     }
                                     else if (cell.InnerText == "Critical")
                                     {
-                                        cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Fill = ((colorToHexConverter(colorCriticalSeverity))) };
+                                        cell.TableCellProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading() { Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear, Fill = ((colorToHexConverter(colorCriticalSeverity))) };
                                     }
                                 }
                             }
@@ -525,11 +525,12 @@ namespace DrateZa.Output
         }
 
         /// <summary>
-        /// Produces "#RRGGBB" and drops alpha. For example, R=255, G=165, B=0 gives "#FFA500".
+        /// Produces "RRGGBB", the bare hex that w:shd fill takes, and drops alpha. For example,
+        /// R=255, G=165, B=0 gives "FFA500".
         /// </summary>
         private static string colorToHexConverter(Color color)
         {
-            return ("#" + color.R.ToString("X2") + color.G.ToString("X2") + color.B.ToString("X2"));
+            return (color.R.ToString("X2") + color.G.ToString("X2") + color.B.ToString("X2"));
         }
 
         /// <summary>
