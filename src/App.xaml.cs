@@ -221,8 +221,8 @@ namespace DrateZa
                     this.templateWord = value.Substring(value.IndexOf('#') + 1);
                 }
 
-                // Any argument containing "NW" turns on no-wait, not only "/NW".
-                if (arg.Contains("NW"))
+                // Only the argument "/NW" turns on no-wait.
+                if (arg.Trim() == "/NW")
                 {
                     noWait = true;
                 }

@@ -20,7 +20,8 @@ namespace DrateZa.Helpers
         {
             try
             {
-                return IPAddress.TryParse(ipAddress, out var ip) ? ToInteger(IPAddress.Parse(ipAddress)) : 0; 
+                // Only an IPv4 address fits the four bytes that ToInteger reads; any other gives 0.
+                return IPAddress.TryParse(ipAddress, out var ip) && ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? ToInteger(ip) : 0; 
             }
             catch (Exception e)
             {

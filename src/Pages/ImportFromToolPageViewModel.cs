@@ -45,8 +45,8 @@ namespace DrateZa.Pages
         private bool _nessusSetSeverityBasedOnCvssV3BaseScore = Settings.Default.SetSeverityBasedOnCvssV3BaseScore;
 
         /// <summary>
-        /// Holds only tasks not yet seen completed or cancelled; the poll timer replaces this list
-        /// each tick.
+        /// Holds only tasks not yet seen completed, faulted or cancelled; the poll timer replaces
+        /// this list each tick.
         /// </summary>
         private List<Task<ObservableCollection<Host>>> _runningTasks = new List<Task<ObservableCollection<Host>>>();
         private ObservableCollection<ImportToolTaskStatus> _importToolTaskStatus = new ObservableCollection<ImportToolTaskStatus>();
@@ -300,7 +300,7 @@ namespace DrateZa.Pages
                         return importedHosts;
                     });
                     _runningTasks.Add(t);
-                    var fileLength = new FileInfo(fileToImport).Length;
+                    var fileLength = File.Exists(fileToImport) ? new FileInfo(fileToImport).Length : 0;
                     ImportToolTaskStatus.Add(new ImportToolTaskStatus { Id = t.Id, FileSize = (fileLength / 1024), Status = "Running", TargetFile = fileToImport, TimeToImport = 0, T = t }); t.Start();
                 }
             }
@@ -325,7 +325,7 @@ namespace DrateZa.Pages
                         return importedHosts;
                     });
                     _runningTasks.Add(t);
-                    var fileLength = new FileInfo(fileToImport).Length;
+                    var fileLength = File.Exists(fileToImport) ? new FileInfo(fileToImport).Length : 0;
                     ImportToolTaskStatus.Add(new ImportToolTaskStatus { Id = t.Id, FileSize = (fileLength / 1024), Status = "Running", TargetFile = fileToImport, TimeToImport = 0, T = t }); t.Start();
                 }
             }
@@ -346,7 +346,7 @@ namespace DrateZa.Pages
                         return importedHosts;
                     });
                     _runningTasks.Add(t);
-                    var fileLength = new FileInfo(fileToImport).Length;
+                    var fileLength = File.Exists(fileToImport) ? new FileInfo(fileToImport).Length : 0;
                     ImportToolTaskStatus.Add(new ImportToolTaskStatus { Id = t.Id, FileSize = (fileLength / 1024), Status = "Running", TargetFile = fileToImport, TimeToImport = 0, T = t }); t.Start();
                 }
             }
@@ -367,7 +367,7 @@ namespace DrateZa.Pages
                         return importedHosts;
                     });
                     _runningTasks.Add(t);
-                    var fileLength = new FileInfo(fileToImport).Length;
+                    var fileLength = File.Exists(fileToImport) ? new FileInfo(fileToImport).Length : 0;
                     ImportToolTaskStatus.Add(new ImportToolTaskStatus { Id = t.Id, FileSize = (fileLength / 1024), Status = "Running", TargetFile = fileToImport, TimeToImport = 0, T = t }); t.Start();
                 }
             }
@@ -389,7 +389,7 @@ namespace DrateZa.Pages
                         return importedHosts;
                     });
                     _runningTasks.Add(t);
-                    var fileLength = new FileInfo(fileToImport).Length;
+                    var fileLength = File.Exists(fileToImport) ? new FileInfo(fileToImport).Length : 0;
                     ImportToolTaskStatus.Add(new ImportToolTaskStatus { Id = t.Id, FileSize = (fileLength / 1024), Status = "Running", TargetFile = fileToImport, TimeToImport = 0, T = t });
                     t.Start();
                 }
@@ -412,7 +412,7 @@ namespace DrateZa.Pages
                         return importedHosts;
                     });
                     _runningTasks.Add(t);
-                    var fileLength = new FileInfo(fileToImport).Length;
+                    var fileLength = File.Exists(fileToImport) ? new FileInfo(fileToImport).Length : 0;
                     ImportToolTaskStatus.Add(new ImportToolTaskStatus { Id = t.Id, FileSize = (fileLength / 1024), Status = "Running", TargetFile = fileToImport, TimeToImport = 0, T = t });
                     t.Start();
                 }
@@ -435,7 +435,7 @@ namespace DrateZa.Pages
                         return importedHosts;
                     });
                     _runningTasks.Add(t);
-                    var fileLength = new FileInfo(fileToImport).Length;
+                    var fileLength = File.Exists(fileToImport) ? new FileInfo(fileToImport).Length : 0;
                     ImportToolTaskStatus.Add(new ImportToolTaskStatus { Id = t.Id, FileSize = (fileLength / 1024), Status = "Running", TargetFile = fileToImport, TimeToImport = 0, T = t });
                     t.Start();
                 }
@@ -458,7 +458,7 @@ namespace DrateZa.Pages
                         return importedHosts;
                     });
                     _runningTasks.Add(t);
-                    var fileLength = new FileInfo(fileToImport).Length;
+                    var fileLength = File.Exists(fileToImport) ? new FileInfo(fileToImport).Length : 0;
                     ImportToolTaskStatus.Add(new ImportToolTaskStatus { Id = t.Id, FileSize = (fileLength / 1024), Status = "Running", TargetFile = fileToImport, TimeToImport = 0, T = t });
                     t.Start();
                 }
@@ -481,7 +481,7 @@ namespace DrateZa.Pages
                         return importedHosts;
                     });
                     _runningTasks.Add(t);
-                    var fileLength = new FileInfo(fileToImport).Length;
+                    var fileLength = File.Exists(fileToImport) ? new FileInfo(fileToImport).Length : 0;
                     ImportToolTaskStatus.Add(new ImportToolTaskStatus { Id = t.Id, FileSize = (fileLength / 1024), Status = "Running", TargetFile = fileToImport, TimeToImport = 0, T = t });
                     t.Start();
                 }
@@ -504,7 +504,7 @@ namespace DrateZa.Pages
                         return importedHosts;
                     });
                     _runningTasks.Add(t);
-                    var fileLength = new FileInfo(fileToImport).Length;
+                    var fileLength = File.Exists(fileToImport) ? new FileInfo(fileToImport).Length : 0;
                     ImportToolTaskStatus.Add(new ImportToolTaskStatus { Id = t.Id, FileSize = (fileLength / 1024), Status = "Running", TargetFile = fileToImport, TimeToImport = 0, T = t });
                     t.Start();
                 }
@@ -527,7 +527,7 @@ namespace DrateZa.Pages
                         return importedHosts;
                     });
                     _runningTasks.Add(t);
-                    var fileLength = new FileInfo(fileToImport).Length;
+                    var fileLength = File.Exists(fileToImport) ? new FileInfo(fileToImport).Length : 0;
                     ImportToolTaskStatus.Add(new ImportToolTaskStatus { Id = t.Id, FileSize = (fileLength / 1024), Status = "Running", TargetFile = fileToImport, TimeToImport = 0, T = t }); t.Start();
                 }
             }
@@ -560,8 +560,8 @@ namespace DrateZa.Pages
 
                 // Faulted must be tested before IsCompleted, because a faulted task also reports
                 // IsCompleted and reading Result on it would rethrow the parser's error on the UI
-                // thread. A faulted task is never removed from the list, so it is revisited on
-                // every tick and its status message is rewritten each second.
+                // thread. A faulted task leaves the list once its status message is written, so
+                // its time to import stops at the tick it was seen faulted.
                 if (t.Status == TaskStatus.Faulted)
                 {
                     // task is faulted
@@ -573,6 +573,7 @@ namespace DrateZa.Pages
                     {
                         ImportToolTaskStatus.Single(x => x.Id == t.Id).Status = "Error";
                     }
+                    tempRunningTasks.Remove(t);
                 }
                 else if (t.IsCompleted)
                 {

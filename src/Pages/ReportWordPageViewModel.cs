@@ -36,9 +36,10 @@ namespace DrateZa.Pages
         /// </summary>
         bool _changeSeverityCellColors = false;
         /// <summary>
-        /// The message points at a templates folder next to the executing assembly's location.
+        /// The message points at the templates folder beside the program, where the templates are
+        /// read from by default.
         /// </summary>
-        private string _templateLocationInformation = "Choose your Word template which will be used to create a Word report. Please note that MeldeVex ships with template examples, see " + Assembly.GetExecutingAssembly().Location + "\\templates.";
+        private string _templateLocationInformation = "Choose your Word template which will be used to create a Word report. Please note that MeldeVex ships with template examples, see " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "templates") + ".";
         private string _toolTip = "Tip! Export the data as a SQLite database to try the queries before implementing them in the MeldeVex template system.";
         private List<string> _translationDatabases = new List<string>();
         string folderAppDataLocalJalvaTorTranslations = String.Empty;
@@ -1159,9 +1160,9 @@ namespace DrateZa.Pages
                 backgroundWorker.CancelAsync();
             }
 
-            // This clears the running flag right away, even though the worker may still be
-            // generating. Cancellation is only a request.
-            BackgroundWorkerRunning = false;
+            // Cancellation is only a request, so the running flag stays set while the worker is
+            // still generating; its completion clears the flag.
+            BackgroundWorkerRunning = backgroundWorker != null && backgroundWorker.IsBusy;
         }
 
         private bool createReportCommandCanExecute()
@@ -1221,6 +1222,9 @@ namespace DrateZa.Pages
             //Indicate to the UI that we are reporting progress
             backgroundWorker.WorkerReportsProgress = true;
 
+            // Set here, before the worker starts, so a second create cannot begin meanwhile.
+            BackgroundWorkerRunning = true;
+
             //Start both
             stopWatch.Start();
             // The stopwatch starts before the worker, so the measured time includes the wait for
@@ -1275,6 +1279,8 @@ namespace DrateZa.Pages
         /// <returns>True if the Word document was created</returns>
         public bool CreateReportFromSqlTemplate(object outputFileObject)
         {
+            // create a new database connection; the finally below disposes it on every path
+            SqliteDatabaseHandler m_dbConnection = new SqliteDatabaseHandler();
             try
             {
                 // The output path comes in as an object so the method matches the worker's
@@ -1319,9 +1325,6 @@ namespace DrateZa.Pages
 
                 #endregion
 
-                // create a new database connection
-                SqliteDatabaseHandler m_dbConnection = new SqliteDatabaseHandler();
-
                 try
                 {
                     // Every run uses a fresh in-memory SQLite database, so nothing persists
@@ -1349,10 +1352,10 @@ namespace DrateZa.Pages
 
                 if (OnlyIncludeHostsSpecifiedInFile)
                 {
-                    // The host file is read as one comma-separated list, for example "web01,db02".
-                    // A missing file throws here, and the outer catch turns that into a failed
-                    // report.
-                    hostNameListFile = File.ReadAllText(TxtFileWithSpecificedHosts).Split(',').ToList<String>();
+                    // The host file lists names separated by commas or line breaks, for example
+                    // "web01, db02"; spaces around a name are dropped. A missing file throws here,
+                    // and the outer catch turns that into a failed report.
+                    hostNameListFile = File.ReadAllText(TxtFileWithSpecificedHosts).Split(new[] { ',', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList<String>();
                 }
 
                 foreach (Host host in hostsToRead)
@@ -1377,8 +1380,7 @@ namespace DrateZa.Pages
                     }
                     else if (OnlyIncludeHostsSpecifiedInFile)
                     {
-                        // The file's names are compared ignoring case. They are not trimmed, so
-                        // "a, b" yields " b", which will not match "b".
+                        // The file's names are compared ignoring case.
                         if (hostNameListFile.Contains(host.Host_name, StringComparer.OrdinalIgnoreCase))
                         {
                             doThisHostGetElegibleForProceeding = false;
@@ -1443,9 +1445,16 @@ namespace DrateZa.Pages
                         }
                     }
 
+                    // No host with visible findings means no file was written.
+                    if (fileToReturn == string.Empty)
+                    {
+                        this.StatusText = "Report creation failed! No host has findings to report.";
+                        Log.log.Warn("Report creation failed.");
+                        return false;
+                    }
+
                     // TargetFilePath ends up pointing at the last per-host file, so "open created
-                    // file" and the final status show that one. If there were no hosts, it becomes
-                    // an empty string.
+                    // file" and the final status show that one.
                     TargetFilePath = fileToReturn;
                 }
                 else
@@ -1458,10 +1467,6 @@ namespace DrateZa.Pages
                         return false;
                     }
                 }
-
-                // The database is disposed only on the success paths. An early return false skips
-                // this call.
-                m_dbConnection.DisposeDatabase();
 
                 // Run the post-hook plugins, now that the report is written
                 runHookPlugins(CreateWordReportActivePostHooks);
@@ -1477,12 +1482,15 @@ namespace DrateZa.Pages
                 Log.log.Error(ex.Message);
                 return false;
             }
+            finally
+            {
+                m_dbConnection.DisposeDatabase();
+            }
         }
 
         private void backgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             // This runs on the worker thread and sets bound properties from that thread.
-            BackgroundWorkerRunning = true;
             //Check if the UI tells us to cancel the backgroundworker
             if (this.backgroundWorker.CancellationPending == true)
             {
@@ -1510,9 +1518,9 @@ namespace DrateZa.Pages
         {
             //Stop the stopwatch when the background worker is finished
             stopWatch.Stop();
-            // Only the minutes and seconds components are used. For example, 2 minutes 5 seconds
-            // gives "2min and 5s".
-            this.TimeToCreateReport = stopWatch.Elapsed.Minutes.ToString() + "min and " + stopWatch.Elapsed.Seconds.ToString() + "s";
+            // Whole minutes, hours included, and the seconds. For example, 1 hour 2 minutes 5
+            // seconds gives "62min and 5s".
+            this.TimeToCreateReport = ((int)stopWatch.Elapsed.TotalMinutes).ToString() + "min and " + stopWatch.Elapsed.Seconds.ToString() + "s";
             stopWatch.Reset();
 
             //If report is created, say the report is saved
