@@ -194,7 +194,7 @@ namespace DrateZa.Output
                             if (!DrateZa.Properties.Settings.Default.SeverityFontColorAutomatic)
                             {
                                 // Only the first run properties are changed
-                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault()?.Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(informationalFontColor).Replace("#", string.Empty) };
+                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault()?.Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(informationalFontColor) };
                             }
                         }
                         else if (cell.InnerText.ToLower() == DrateZa.Properties.Settings.Default.SeverityColorLowName.ToLower())
@@ -203,7 +203,7 @@ namespace DrateZa.Output
                             if (!DrateZa.Properties.Settings.Default.SeverityFontColorAutomatic)
                             {
                                 // Only the first run properties are changed
-                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault()?.Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(lowFontColor).Replace("#", string.Empty) };
+                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault()?.Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(lowFontColor) };
                             }
                         }
                         else if (cell.InnerText.ToLower() == DrateZa.Properties.Settings.Default.SeverityColorMediumName.ToLower())
@@ -212,7 +212,7 @@ namespace DrateZa.Output
                             if (!DrateZa.Properties.Settings.Default.SeverityFontColorAutomatic)
                             {
                                 // Only the first run properties are changed
-                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault()?.Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(mediumFontColor).Replace("#", string.Empty) };
+                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault()?.Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(mediumFontColor) };
                             }
                         }
                         else if (cell.InnerText.ToLower() == DrateZa.Properties.Settings.Default.SeverityColorHighName.ToLower())
@@ -221,7 +221,7 @@ namespace DrateZa.Output
                             if (!DrateZa.Properties.Settings.Default.SeverityFontColorAutomatic)
                             {
                                 // Only the first run properties are changed
-                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault()?.Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(highFontColor).Replace("#", string.Empty) };
+                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault()?.Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(highFontColor) };
                             }
                         }
                         else if (cell.InnerText.ToLower() == DrateZa.Properties.Settings.Default.SeverityColorCriticalName.ToLower())
@@ -230,7 +230,7 @@ namespace DrateZa.Output
                             if (!DrateZa.Properties.Settings.Default.SeverityFontColorAutomatic)
                             {
                                 // Only the first run properties are changed
-                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault()?.Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(criticalFontColor).Replace("#", string.Empty) };
+                                cell.Descendants<DocumentFormat.OpenXml.Wordprocessing.RunProperties>().FirstOrDefault()?.Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = colorToHexConverter(criticalFontColor) };
                             }
                         }
                     }
@@ -362,11 +362,9 @@ namespace DrateZa.Output
                             {
                                 Log.log.Info("Content type " + tag.ToLower() + " identified.");
                                 XElement runElement = contentControl.Element(w + "sdtContent").Element(w + "r");
-                                string test = GetContentControlContents(contentControl);
+                                selector = GetContentControlContents(contentControl);
 
-                                Log.log.Debug("Value selector " + test + " identified.");
-
-                                selector = test;
+                                Log.log.Debug("Value selector " + selector + " identified.");
 
                                 string rowContent = databaseHandler.ReadOne(selector, hostVulnerabilityItems);
 
@@ -380,15 +378,13 @@ namespace DrateZa.Output
                                 {
                                     Log.log.Info("Content type " + tag.ToLower() + " identified.");
                                     XElement content = GetContentControlByTag(contentControl, ("Content"));
-                                    string test = GetContentControlContents(GetContentControlByTag(contentControl, ("SelectRepeatingData")));
+                                    selector = GetContentControlContents(GetContentControlByTag(contentControl, ("SelectRepeatingData")));
 
-                                    Log.log.Debug("Selector " + test + " identified.");
-
-                                    selector = test;
+                                    Log.log.Debug("Selector " + selector + " identified.");
 
                                     string columnName = string.Empty;
                                     string queryTail = string.Empty;
-                                    databaseHandler.GetColumnNameFromQuery(test, out columnName, out queryTail);
+                                    databaseHandler.GetColumnNameFromQuery(selector, out columnName, out queryTail);
 
                                     // Each distinct value returned for the column becomes one
                                     // repetition, with the rows filtered by "column = value". For
@@ -400,26 +396,21 @@ namespace DrateZa.Output
 
                                     // fetch all updated rows based on the where clauses from the original value table query
                                     List<object> listOfTransformedValueTable = new List<object>();
-                                    foreach (var whereClause in databaseHandler.GetRepeatingWhereClauseHost(test, columnName, hostVulnerabilityItems))
+                                    foreach (var whereClause in databaseHandler.GetRepeatingWhereClauseHost(selector, columnName, hostVulnerabilityItems))
                                     {
-                                        string repeatingSelectorAndWhereClause = string.Empty;
-                                        repeatingSelectorAndWhereClause = repeatSelector + whereClause;
+                                        string repeatingSelectorAndWhereClause = repeatSelector + whereClause;
                                         Log.log.Debug("Where clause " + repeatingSelectorAndWhereClause + ".");
 
-                                        List<HostVulnerabilityItem> tempHostVulnerabilityItems = new List<HostVulnerabilityItem>(hostVulnerabilityItems);
-                                        // The copy made on the previous line is replaced by the
-                                        // filtered query result; only that result is used for the
-                                        // nested transform.
-                                        tempHostVulnerabilityItems = databaseHandler.GetHostVulnerabilityItems(repeatingSelectorAndWhereClause, hostVulnerabilityItems);
+                                        List<HostVulnerabilityItem> tempHostVulnerabilityItems = databaseHandler.GetHostVulnerabilityItems(repeatingSelectorAndWhereClause, hostVulnerabilityItems);
                                         Log.log.Debug("Query retuned " + tempHostVulnerabilityItems.Count() + " rows.");
 
                                         // The inner Content block is transformed recursively with
                                         // the narrowed item list, so nested tags see only this
                                         // repetition's rows.
-                                        var test2 = content.Element(w + "sdtContent").Elements()
+                                        var repetition = content.Element(w + "sdtContent").Elements()
                                             .Select(e => Transform(wordDoc, e, tempHostVulnerabilityItems, databaseHandler, AddNewLineAfterTableRowsContentType)).ToList();
 
-                                        listOfTransformedValueTable.Add(test2);
+                                        listOfTransformedValueTable.Add(repetition);
                                     }
                                     // A list of lists is returned. XElement content flattens
                                     // nested enumerables, so every repetition is spliced in place
@@ -442,18 +433,17 @@ namespace DrateZa.Output
                                 {
                                     Log.log.Info("Content type " + tag.ToLower() + " identified.");
                                     XElement content = GetContentControlByTag(contentControl, ("Content"));
-                                    string test = GetContentControlContents(GetContentControlByTag(contentControl, ("SelectRepeatingData")));
-                                    selector = test;
+                                    selector = GetContentControlContents(GetContentControlByTag(contentControl, ("SelectRepeatingData")));
 
                                     string columnName = string.Empty;
                                     string queryTail = string.Empty;
-                                    databaseHandler.GetColumnNameFromQuery(test, out columnName, out queryTail);
+                                    databaseHandler.GetColumnNameFromQuery(selector, out columnName, out queryTail);
 
                                     string repeatSelector = "SELECT * FROM queryTable WHERE " + columnName + "=";
 
                                     // fetch all updated rows based on the where clauses from the original value table query
                                     List<object> listOfTransformedValueTable = new List<object>();
-                                    foreach (var whereClause in databaseHandler.GetRepeatingWhereClauseHost(test, columnName, hostVulnerabilityItems))
+                                    foreach (var whereClause in databaseHandler.GetRepeatingWhereClauseHost(selector, columnName, hostVulnerabilityItems))
                                     {
                                         string repeatingSelectorAndWhereClause = string.Empty;
                                         // repeat2 differs from repeat only here: any remaining
@@ -467,12 +457,11 @@ namespace DrateZa.Output
                                         {
                                             repeatingSelectorAndWhereClause = repeatSelector + whereClause + " AND " + queryTail;
                                         }
-                                        List<HostVulnerabilityItem> tempHostVulnerabilityItems = new List<HostVulnerabilityItem>(hostVulnerabilityItems);
-                                        tempHostVulnerabilityItems = databaseHandler.GetHostVulnerabilityItems(repeatingSelectorAndWhereClause, hostVulnerabilityItems);
+                                        List<HostVulnerabilityItem> tempHostVulnerabilityItems = databaseHandler.GetHostVulnerabilityItems(repeatingSelectorAndWhereClause, hostVulnerabilityItems);
 
-                                        var test2 = content.Element(w + "sdtContent").Elements().Select(e => Transform(wordDoc, e, tempHostVulnerabilityItems, databaseHandler, AddNewLineAfterTableRowsContentType)).ToList();
+                                        var repetition = content.Element(w + "sdtContent").Elements().Select(e => Transform(wordDoc, e, tempHostVulnerabilityItems, databaseHandler, AddNewLineAfterTableRowsContentType)).ToList();
 
-                                        listOfTransformedValueTable.Add(test2);
+                                        listOfTransformedValueTable.Add(repetition);
                                     }
                                     return listOfTransformedValueTable;
                                 }
@@ -510,11 +499,9 @@ namespace DrateZa.Output
                                     try
                                     {
                                         XElement content = GetContentControlByTag(contentControl, ("Content"));
-                                        string test = GetContentControlContents(GetContentControlByTag(contentControl, ("SelectRows")));
+                                        selector = GetContentControlContents(GetContentControlByTag(contentControl, ("SelectRows")));
 
-                                        Log.log.Debug("Selector " + test + ".");
-
-                                        selector = test;
+                                        Log.log.Debug("Selector " + selector + ".");
                                         tableData = databaseHandler.GetSqlQueryResults(selector, hostVulnerabilityItems);
 
                                         {
@@ -557,9 +544,8 @@ namespace DrateZa.Output
                                                     // Only the first paragraph and the first run of each
                                                     // prototype cell survive. The run keeps its
                                                     // formatting, but its text is replaced.
-                                                    XElement wele = tc.Elements(w + "p").FirstOrDefault();
-                                                    XElement ele = wele.Elements(w + "r").FirstOrDefault();
-                                                    string x = wele.Value;
+                                                    XElement paragraph = tc.Elements(w + "p").FirstOrDefault();
+                                                    XElement run = paragraph.Elements(w + "r").FirstOrDefault();
                                                     // currentRowNumber and currentCellNumber are
                                                     // captured by the lambda and shared across every
                                                     // generated row. Cells are therefore consumed
@@ -574,14 +560,14 @@ namespace DrateZa.Output
                                                     }
 
 
-                                                    XElement newR = new XElement(w + "p",
-                                                        wele.Elements().Where(e => e.Name != w + "r"),
+                                                    XElement newParagraph = new XElement(w + "p",
+                                                        paragraph.Elements().Where(e => e.Name != w + "r"),
                                                         new XElement(w + "r",
-                                                        ele.Elements().Where(e => e.Name != w + "t"),
+                                                        run.Elements().Where(e => e.Name != w + "t"),
                                                         new XElement(w + "t", tableData.Rows[currentRowNumber].ItemArray[currentCellNumber])
                                                         ));
                                                     XElement newTC = new XElement(w + "tc", tc.Elements().
-                                                        Where(e => e.Name != w + "p"), newR
+                                                        Where(e => e.Name != w + "p"), newParagraph
                                                         );
                                                     currentCellNumber += 1;
                                                     return newTC;
@@ -615,11 +601,9 @@ namespace DrateZa.Output
                                 try
                                 {
                                     XElement content = GetContentControlByTag(contentControl, "Content");
-                                    string test = GetContentControlContents(GetContentControlByTag(contentControl, "SelectRows"));
+                                    selector = GetContentControlContents(GetContentControlByTag(contentControl, "SelectRows"));
 
-                                    Log.log.Debug("Selector " + test + ".");
-
-                                    selector = test;
+                                    Log.log.Debug("Selector " + selector + ".");
 
                                     DataTable tempDataTable = databaseHandler.GetSqlQueryResults(selector, hostVulnerabilityItems);
 
@@ -714,11 +698,9 @@ namespace DrateZa.Output
                                 try
                                 {
                                     XElement content = GetContentControlByTag(contentControl, "Content");
-                                    string test = GetContentControlContents(GetContentControlByTag(contentControl, "SelectRows"));
+                                    selector = GetContentControlContents(GetContentControlByTag(contentControl, "SelectRows"));
 
-                                    Log.log.Debug("Selector " + test + ".");
-
-                                    selector = test;
+                                    Log.log.Debug("Selector " + selector + ".");
 
                                     DataTable tempDataTable = databaseHandler.GetSqlQueryResults(selector, hostVulnerabilityItems);
 
@@ -747,26 +729,24 @@ namespace DrateZa.Output
 
                                         foreach (XElement rowContent in tableAndContent.Elements(w + "tr"))
                                         {
-                                            int numberOfRowsPerTable = tableAndContent.Elements(w + "tr").Count();
                                             // Descendants includes cells of nested tables, so they
                                             // also consume fields.
-                                            foreach (XElement wele in rowContent.Descendants(w + "tc"))
+                                            foreach (XElement cell in rowContent.Descendants(w + "tc"))
                                             {
-                                                int cellCount = rowContent.Descendants(w + "tc").Count();
-                                                XElement ele = wele.Element(w + "p").Element(w + "r");
+                                                XElement run = cell.Element(w + "p").Element(w + "r");
 
                                                 try
                                                 {
                                                     // A cell whose first paragraph has no run, such as a
                                                     // vertically merged continuation, is skipped and
                                                     // does not consume a field.
-                                                    if (ele != null)
+                                                    if (run != null)
                                                     {
-                                                        var firstTextTag2 = ele.Element(w + "t");
+                                                        var firstText = run.Element(w + "t");
                                                         // Running out of fields throws here. The inner catch
                                                         // logs it and continues, so the remaining cells keep
                                                         // their template text.
-                                                        FormatTextForXml(ele, firstTextTag2, cellformattedTextStrings[cellCounter]);
+                                                        FormatTextForXml(run, firstText, cellformattedTextStrings[cellCounter]);
                                                         cellCounter++;
                                                     }
                                                     else
@@ -820,9 +800,7 @@ namespace DrateZa.Output
                                 {
                                     Log.log.Info("Content type " + tag.ToLower() + " identified.");
                                     XElement content = GetContentControlByTag(contentControl, "Content");
-                                    string test = GetContentControlContents(GetContentControlByTag(contentControl, "SelectRows"));
-
-                                    selector = test;
+                                    selector = GetContentControlContents(GetContentControlByTag(contentControl, "SelectRows"));
                                     // This list only decides how many data rows are produced; each
                                     // cell re-queries its own row below.
                                     List<HostVulnerabilityItem> filteredHostsVulnerabilities = databaseHandler.GetHostVulnerabilityItems(selector, hostVulnerabilityItems);
@@ -830,14 +808,14 @@ namespace DrateZa.Output
 
                                     string columnName = string.Empty;
                                     string queryTail = string.Empty;
-                                    databaseHandler.GetColumnNameFromQuery(test, out columnName, out queryTail);
+                                    databaseHandler.GetColumnNameFromQuery(selector, out columnName, out queryTail);
 
                                     // Get list of vulnerabilities to drive repeating content, it can be the query we need to use
-                                    List<string> repeatWhereClauses = databaseHandler.GetRepeatingWhereClauseVulnerability(test, columnName, hostVulnerabilityItems);
+                                    List<string> repeatWhereClauses = databaseHandler.GetRepeatingWhereClauseVulnerability(selector, columnName, hostVulnerabilityItems);
 
                                     string repeatSelector = string.Empty;
                                     string repeatTail = string.Empty;
-                                    databaseHandler.GetSqlQueryTail(test, out repeatTail);
+                                    databaseHandler.GetSqlQueryTail(selector, out repeatTail);
 
                                     // Rows are re-selected one at a time by id, with the tail of
                                     // the original query appended after the clause.
@@ -866,12 +844,12 @@ namespace DrateZa.Output
                                             Where(r => r.Name != w + "tc"),
                                             protoRow.Elements(w + "tc").Select(tc => // Transform each table cell
                                             {
-                                                XElement sdtProps = tc.Elements(w + "p").FirstOrDefault();
-                                                XElement ele = sdtProps.Elements(w + "r").FirstOrDefault();
+                                                XElement paragraph = tc.Elements(w + "p").FirstOrDefault();
+                                                XElement run = paragraph.Elements(w + "r").FirstOrDefault();
                                                 // The literal text of each prototype cell is itself
                                                 // a selector. It is evaluated with ReadOne against
                                                 // the items of the current vulnerability row.
-                                                string x = sdtProps.Value;
+                                                string cellSelector = paragraph.Value;
                                                 if (currentCellNumber == numberOfCellsPerRow)
                                                 {
                                                     currentRowNumber += 1;
@@ -891,23 +869,22 @@ namespace DrateZa.Output
                                                 string repeatingSelectorAndWhereClause = repeatSelector + repeatWhereClauses[currentRowNumber] + " " + repeatTail;
                                                 Log.log.Debug("Current row selector " + repeatingSelectorAndWhereClause + ".");
 
-                                                List<HostVulnerabilityItem> currentHostVulnerabilityItemsRow = new List<HostVulnerabilityItem>();
-                                                currentHostVulnerabilityItemsRow = databaseHandler.GetHostVulnerabilityItems(repeatingSelectorAndWhereClause, hostVulnerabilityItems);
+                                                List<HostVulnerabilityItem> currentHostVulnerabilityItemsRow = databaseHandler.GetHostVulnerabilityItems(repeatingSelectorAndWhereClause, hostVulnerabilityItems);
 
                                                 Log.log.Debug("Query returned " + currentHostVulnerabilityItemsRow.Count() + " rows.");
 
-                                                string readOne = databaseHandler.ReadOne(x, currentHostVulnerabilityItemsRow);
+                                                string readOne = databaseHandler.ReadOne(cellSelector, currentHostVulnerabilityItemsRow);
 
-                                                XElement newR = new XElement(w + "tc", tc.Elements().
+                                                XElement newCell = new XElement(w + "tc", tc.Elements().
                                                     Where(e => e.Name != w + "p"),
                                                     new XElement(w + "p",
-                                                    sdtProps.Elements().Where(e => e.Name != w + "r"),
+                                                    paragraph.Elements().Where(e => e.Name != w + "r"),
                                                     new XElement(w + "r",
-                                                    ele.Elements().Where(e => e.Name != w + "t"),
+                                                    run.Elements().Where(e => e.Name != w + "t"),
                                                     new XElement(w + "t", readOne)
                                                     )));
 
-                                                return newR;
+                                                return newCell;
                                             }
                                             ))));
                                     }
@@ -975,9 +952,9 @@ namespace DrateZa.Output
                                 {
                                     Log.log.Info("Content type " + tag.ToLower() + " identified.");
                                     XElement content = GetContentControlByTag(contentControl, "Content");
-                                    string test = GetContentControlContents(GetContentControlByTag(contentControl, "SelectRows"));
+                                    selector = GetContentControlContents(GetContentControlByTag(contentControl, "SelectRows"));
 
-                                    Log.log.Debug("Current selector " + test + ".");
+                                    Log.log.Debug("Current selector " + selector + ".");
 
                                     XElement titleSelector = GetContentControlByTag(contentControl, "Title");
 
@@ -989,7 +966,6 @@ namespace DrateZa.Output
                                         titleString = GetContentControlContents(titleSelector);
                                     }
 
-                                    selector = test;
                                     DataTable tempDataTable = databaseHandler.GetSqlQueryResults(selector, hostVulnerabilityItems);
 
                                     List<DataRow> filteredHostsVulnerabilities = tempDataTable.AsEnumerable().ToList();
@@ -1001,7 +977,6 @@ namespace DrateZa.Output
                                     List<string> tableColumns = new List<string>();
                                     foreach (DataColumn column in tempDataTable.Columns)
                                     {
-                                        column.ColumnName.ToString();
                                         tableColumns.Add(column.ColumnName);
                                     }
 
@@ -1068,25 +1043,23 @@ namespace DrateZa.Output
                                     Log.log.Info("Content type " + tag.ToLower() + " identified.");
                                     XElement content = GetContentControlByTag(contentControl, "Content");
 
-                                    string test = GetContentControlContents(GetContentControlByTag(contentControl, "SelectRows"));
+                                    selector = GetContentControlContents(GetContentControlByTag(contentControl, "SelectRows"));
 
-                                    Log.log.Debug("Current selector " + test + ".");
+                                    Log.log.Debug("Current selector " + selector + ".");
 
                                     // Title is read but not passed into the bar chart data.
-                                    var test2444 = GetContentControlContents(GetContentControlByTag(contentControl, "Title"));
-                                    selector = test;
+                                    var title = GetContentControlContents(GetContentControlByTag(contentControl, "Title"));
                                     DataTable tempDataTable = databaseHandler.GetSqlQueryResults(selector, hostVulnerabilityItems);
 
-                                    List<DataRow> tableValuesX = tempDataTable.AsEnumerable().ToList();
+                                    List<DataRow> resultRows = tempDataTable.AsEnumerable().ToList();
 
                                     {
-                                        Log.log.Debug("Query returned " + tableValuesX.Count() + " rows.");
+                                        Log.log.Debug("Query returned " + resultRows.Count() + " rows.");
                                     }
 
                                     List<string> tableColumns = new List<string>();
                                     foreach (DataColumn column in tempDataTable.Columns)
                                     {
-                                        column.ColumnName.ToString();
                                         tableColumns.Add(column.ColumnName);
                                     }
 
@@ -1096,12 +1069,10 @@ namespace DrateZa.Output
                                     // each result row.
                                     double[][] tableValues = new double[tempDataTable.Columns.Count][];
                                     {
-                                        foreach (DataRow row in tableValuesX)
+                                        foreach (DataRow row in resultRows)
                                         {
-                                            List<double> tableValuesRow = new List<double>();
                                             foreach (DataColumn column in tempDataTable.Columns)
                                             {
-                                                tableValuesRow.Add(Convert.ToDouble(row[column].ToString()));
                                                 tableValues[column.Ordinal] = (tableValues[column.Ordinal] ?? new double[0]).Append(Convert.ToDouble(row[column].ToString())).ToArray();
                                             }
                                         }
@@ -1112,7 +1083,7 @@ namespace DrateZa.Output
                                         ChartData chartData = new ChartData()
                                         {
                                             SeriesNames = tableColumnsArray,
-                                            CategoryNames = Enumerable.Repeat("Series", tableValuesX.Count).ToArray(),
+                                            CategoryNames = Enumerable.Repeat("Series", resultRows.Count).ToArray(),
                                             CategoryDataType = OpenXmlPowerTools.ChartDataType.String,
                                             Values = tableValues
                                         };
@@ -1152,7 +1123,6 @@ namespace DrateZa.Output
 
                             // An unrecognised tag leaves the control as it is, without
                             // transforming its children.
-                            string errorString = "The Content Control: " + currentContentControlStatus + " is not recognized" + Environment.NewLine + "This content will not be processed correctly";
                             Log.log.Error("The Content Control: " + currentContentControlStatus + " is not recognized.");
                             return contentControl;
                         }

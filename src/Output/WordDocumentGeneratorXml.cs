@@ -115,14 +115,13 @@ namespace DrateZa.Output
 
                             Xpath_Name = xpath;
 
-                            var y = document.XPathEvaluate(xpath);
-                            var z = document.XPathSelectElement(xpath).Value;
+                            var value = document.XPathSelectElement(xpath).Value;
 
                             return new XElement(w + "r",
                                 content.Elements()
                                     .Where(e => (e.Name != w + "t"))
                                     .Select(e => e),
-                                new XElement(w + "t", z));
+                                new XElement(w + "t", value));
                         }
 
                         #endregion
@@ -160,7 +159,7 @@ namespace DrateZa.Output
 
                             Xpath_Name = xpath;
 
-                            IEnumerable<XElement> test_table = document.XPathSelectElements(xpath);
+                            IEnumerable<XElement> selectedRows = document.XPathSelectElements(xpath);
 
                             XElement data_table =
                                 content_ContentControl.Descendants(w + "tbl").FirstOrDefault();
@@ -173,7 +172,7 @@ namespace DrateZa.Output
                                 w + "tbl",
                                 data_table.Elements().Where(e => (e.Name != w + "tr")),
                                 data_table.Elements(w + "tr").FirstOrDefault(),
-                                test_table.Select(d => new XElement(
+                                selectedRows.Select(d => new XElement(
                                     w + "tr",
                                     protoRow.Elements()
                                         .Where(r => (r.Name != w + "tc")),
