@@ -646,10 +646,10 @@ namespace DrateZa.Pages
 
         private void createWordReportActivePreHookSelectedPluginMoveUpCommandExecute()
         {
-            // The can-execute check guarantees an index of at least 1 here, so x - 1 never goes
+            // The can-execute check guarantees an index of at least 1 here, so index - 1 never goes
             // negative.
-            int x = CreateWordReportActivePreHooks.IndexOf(SelectedCreateWordReportPreHookActivePlugin);
-            CreateWordReportActivePreHooks.Move(x, x - 1);
+            int index = CreateWordReportActivePreHooks.IndexOf(SelectedCreateWordReportPreHookActivePlugin);
+            CreateWordReportActivePreHooks.Move(index, index - 1);
         }
 
         private bool createWordReportActivePreHookSelectedPluginMoveUpCommandCanExecute()
@@ -666,8 +666,8 @@ namespace DrateZa.Pages
 
         private void createWordReportActivePreHookSelectedPluginMoveDownCommandExecute()
         {
-            int x = CreateWordReportActivePreHooks.IndexOf(SelectedCreateWordReportPreHookActivePlugin);
-            CreateWordReportActivePreHooks.Move(x, x + 1);
+            int index = CreateWordReportActivePreHooks.IndexOf(SelectedCreateWordReportPreHookActivePlugin);
+            CreateWordReportActivePreHooks.Move(index, index + 1);
         }
 
         private bool createWordReportActivePreHookSelectedPluginMoveDownCommandCanExecute()
@@ -689,8 +689,8 @@ namespace DrateZa.Pages
 
         private void createWordReportNotActivePreHookSelectedPluginMoveUpCommandExecute()
         {
-            int x = CreateWordReportNotActivePreHooks.IndexOf(SelectedCreateWordReportPreHookNotActivePlugin);
-            CreateWordReportNotActivePreHooks.Move(x, x - 1);
+            int index = CreateWordReportNotActivePreHooks.IndexOf(SelectedCreateWordReportPreHookNotActivePlugin);
+            CreateWordReportNotActivePreHooks.Move(index, index - 1);
         }
 
         private bool createWordReportNotActivePreHookSelectedPluginMoveUpCommandCanExecute()
@@ -705,8 +705,8 @@ namespace DrateZa.Pages
 
         private void createWordReportNotActivePreHookSelectedPluginMoveDownCommandExecute()
         {
-            int x = CreateWordReportNotActivePreHooks.IndexOf(SelectedCreateWordReportPreHookNotActivePlugin);
-            CreateWordReportNotActivePreHooks.Move(x, x + 1);
+            int index = CreateWordReportNotActivePreHooks.IndexOf(SelectedCreateWordReportPreHookNotActivePlugin);
+            CreateWordReportNotActivePreHooks.Move(index, index + 1);
         }
 
         private bool createWordReportNotActivePreHookSelectedPluginMoveDownCommandCanExecute()
@@ -784,8 +784,8 @@ namespace DrateZa.Pages
 
         private void createWordReportActivePostHookSelectedPluginMoveUpCommandExecute()
         {
-            int x = CreateWordReportActivePostHooks.IndexOf(SelectedCreateWordReportPostHookActivePlugin);
-            CreateWordReportActivePostHooks.Move(x, x - 1);
+            int index = CreateWordReportActivePostHooks.IndexOf(SelectedCreateWordReportPostHookActivePlugin);
+            CreateWordReportActivePostHooks.Move(index, index - 1);
         }
 
         private bool createWordReportActivePostHookSelectedPluginMoveUpCommandCanExecute()
@@ -800,8 +800,8 @@ namespace DrateZa.Pages
 
         private void createWordReportActivePostHookSelectedPluginMoveDownCommandExecute()
         {
-            int x = CreateWordReportActivePostHooks.IndexOf(SelectedCreateWordReportPostHookActivePlugin);
-            CreateWordReportActivePostHooks.Move(x, x + 1);
+            int index = CreateWordReportActivePostHooks.IndexOf(SelectedCreateWordReportPostHookActivePlugin);
+            CreateWordReportActivePostHooks.Move(index, index + 1);
         }
 
         private bool createWordReportActivePostHookSelectedPluginMoveDownCommandCanExecute()
@@ -821,8 +821,8 @@ namespace DrateZa.Pages
 
         private void createWordReportNotActivePostHookSelectedPluginMoveUpCommandExecute()
         {
-            int x = CreateWordReportNotActivePostHooks.IndexOf(SelectedCreateWordReportPostHookNotActivePlugin);
-            CreateWordReportNotActivePostHooks.Move(x, x - 1);
+            int index = CreateWordReportNotActivePostHooks.IndexOf(SelectedCreateWordReportPostHookNotActivePlugin);
+            CreateWordReportNotActivePostHooks.Move(index, index - 1);
         }
 
         private bool createWordReportNotActivePostHookSelectedPluginMoveUpCommandCanExecute()
@@ -837,8 +837,8 @@ namespace DrateZa.Pages
 
         private void createWordReportNotActivePostHookSelectedPluginMoveDownCommandExecute()
         {
-            int x = CreateWordReportNotActivePostHooks.IndexOf(SelectedCreateWordReportPostHookNotActivePlugin);
-            CreateWordReportNotActivePostHooks.Move(x, x + 1);
+            int index = CreateWordReportNotActivePostHooks.IndexOf(SelectedCreateWordReportPostHookNotActivePlugin);
+            CreateWordReportNotActivePostHooks.Move(index, index + 1);
         }
 
         private bool createWordReportNotActivePostHookSelectedPluginMoveDownCommandCanExecute()
@@ -1360,9 +1360,8 @@ namespace DrateZa.Pages
 
                 foreach (Host host in hostsToRead)
                 {
-                    // When this flag stays false the host's findings go into the report; true
-                    // means the host is skipped.
-                    bool doThisHostGetElegibleForProceeding = false;
+                    // When this flag stays false the host's findings go into the report.
+                    bool excludeHost = false;
                     // The selected-hosts option wins over the host-file option. If both are on,
                     // the file is read but never consulted.
                     if (OnlyIncludeSpecifiedHostsInReport)
@@ -1371,11 +1370,11 @@ namespace DrateZa.Pages
                         // is exact and case-sensitive, unlike the host-file check below.
                         if (SelectedHosts.Any(x => x.Host_name == host.Host_name))
                         {
-                            doThisHostGetElegibleForProceeding = false;
+                            excludeHost = false;
                         }
                         else
                         {
-                            doThisHostGetElegibleForProceeding = true;
+                            excludeHost = true;
                         }
                     }
                     else if (OnlyIncludeHostsSpecifiedInFile)
@@ -1383,15 +1382,15 @@ namespace DrateZa.Pages
                         // The file's names are compared ignoring case.
                         if (hostNameListFile.Contains(host.Host_name, StringComparer.OrdinalIgnoreCase))
                         {
-                            doThisHostGetElegibleForProceeding = false;
+                            excludeHost = false;
                         }
                         else
                         {
-                            doThisHostGetElegibleForProceeding = true;
+                            excludeHost = true;
                         }
                     }
 
-                    if (!doThisHostGetElegibleForProceeding)
+                    if (!excludeHost)
                     {
                         foreach (Vulnerability v in host.Vulnerabilities)
                         {
@@ -1423,8 +1422,7 @@ namespace DrateZa.Pages
                             hostNameSafeFile = hostNameSafeFile.Replace(c, '_');
                         }
 
-                        List<HostVulnerabilityItem> vulnerabilitiesHostName = new List<HostVulnerabilityItem>();
-                        vulnerabilitiesHostName = vulnerabilities.Where(x => x.Host_name == hostName).ToList<HostVulnerabilityItem>();
+                        List<HostVulnerabilityItem> vulnerabilitiesHostName = vulnerabilities.Where(x => x.Host_name == hostName).ToList<HostVulnerabilityItem>();
                         // The host suffix goes before the extension the user picked, so each host
                         // gets a sibling file next to the chosen path.
                         fileToReturn = System.IO.Path.ChangeExtension(TargetFilePath, null) + "_" + hostNameSafeFile + System.IO.Path.GetExtension(TargetFilePath);
