@@ -79,12 +79,12 @@ namespace DrateZa.Output
 
         private XElement createNessusReportXml()
         {
-            XElement response = new XElement("Report");
+            XElement report = new XElement("Report");
             // The report name carries the local export time in yyyy-MM-dd HH:mm:ss format,
             // appended directly to the fixed prefix.
             XAttribute attribute = new XAttribute("name", "MeldeVex report" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-            response.Add(attribute);
-            return response;
+            report.Add(attribute);
+            return report;
         }
 
         /// <summary>
@@ -93,10 +93,10 @@ namespace DrateZa.Output
         /// </summary>
         private XElement createNessusHostXml(Host host)
         {
-            XElement response = new XElement("ReportHost");
+            XElement reportHost = new XElement("ReportHost");
             // A null Host_name throws here, since XAttribute rejects null values.
             XAttribute attribute = new XAttribute("name", host.Host_name);
-            response.Add(attribute);
+            reportHost.Add(attribute);
 
             XElement hostPropXml = new XElement("HostProperties");
             {
@@ -142,12 +142,12 @@ namespace DrateZa.Output
                 tag.Value = host.Fqdn ?? string.Empty;
                 hostPropXml.Add(tag);
             }
-            response.Add(hostPropXml);
+            reportHost.Add(hostPropXml);
             foreach (var vuln in host.Vulnerabilities)
             {
-                response.Add(createNessusVulnXml(vuln));
+                reportHost.Add(createNessusVulnXml(vuln));
             }
-            return response;
+            return reportHost;
         }
         /// <summary>
         /// Builds a child element whose text is the value, with null written as empty text, because

@@ -567,7 +567,7 @@ namespace DrateZa.Pages
                     // task is faulted
                     if (t.Exception != null && t.Exception.InnerException != null)
                     {
-                        ImportToolTaskStatus.Single(x => x.Id == t.Id).Status = t.Exception.InnerException.Message.ToString();
+                        ImportToolTaskStatus.Single(x => x.Id == t.Id).Status = t.Exception.InnerException.Message;
                     }
                     else
                     {

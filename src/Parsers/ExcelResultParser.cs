@@ -662,7 +662,7 @@ namespace DrateZa.Parsers
             {
                 if (Char.IsLetter(reference[i]))
                 {
-                    int value = (int)reference[i] - (int)'A';
+                    int value = reference[i] - 'A';
                     index = (index == 0) ? value : ((index + 1) * 26) + value;
                 }
                 else

@@ -256,10 +256,10 @@ namespace DrateZa.Parsers
                 {
                     // Expects yyyyMMdd: "20130813" becomes "2013/08/13". A shorter value or
                     // invalid date throws.
-                    string veredictYear = vuln.Attribute("published").Value;
-                    int yyyy = Convert.ToInt32(veredictYear.Substring(0, 4));
-                    int mm = Convert.ToInt32(veredictYear.Substring(4, 2));
-                    int dd = Convert.ToInt32(veredictYear.Substring(6, 2));
+                    string publishedDate = vuln.Attribute("published").Value;
+                    int yyyy = Convert.ToInt32(publishedDate.Substring(0, 4));
+                    int mm = Convert.ToInt32(publishedDate.Substring(4, 2));
+                    int dd = Convert.ToInt32(publishedDate.Substring(6, 2));
                     System.DateTime dt = new System.DateTime(yyyy, mm, dd);
                     vulnerability.Vulnerability_publication_date = dt.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture);
                 }
