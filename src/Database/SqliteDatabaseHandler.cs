@@ -167,15 +167,7 @@ namespace DrateZa.Database
         /// </summary>
         public List<string> GetRepeatingWhereClauseHost(string sql, string columnName, List<HostVulnerabilityItem> items)
         {
-            List<string> whereClauses = new List<string>();
-            foreach (DataRow row in GetSqlQueryResults(sql, items).Rows)
-            {
-                if (row[0] != DBNull.Value && !whereClauses.Contains(sqlLiteral(row[0])))
-                {
-                    whereClauses.Add(sqlLiteral(row[0]));
-                }
-            }
-            return whereClauses;
+            return GetSqlQueryResults(sql, items).AsEnumerable().Where(row => row[0] != DBNull.Value).Select(row => sqlLiteral(row[0])).Distinct().ToList();
         }
 
         /// <summary>
